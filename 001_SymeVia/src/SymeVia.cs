@@ -1,0 +1,10 @@
+namespace SymeVia
+{
+    public class SymeVia
+    {
+        public SymeVia()
+        {
+        }
+
+    }
+}
