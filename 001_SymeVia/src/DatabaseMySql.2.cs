@@ -28,7 +28,7 @@ namespace SymeVia
         {
             // Fallback version for a database that has no VERSION row yet; the stored version
             // replaces it when one can be read.
-            string vs = Model.VERSION.Last().ToString();
+            string vs = VERSION.Last().ToString();
             try
             {
                 vs = LastDatabaseVersion().Versions.ToString();
@@ -97,7 +97,7 @@ namespace SymeVia
         /// </summary>
         /// <param name="jid"></param>
         /// <returns></returns>
-        public override Model.JOB? Job(int jid)
+        public override JOB? Job(int jid)
         {
             if (!Check())
                 return null;
@@ -126,12 +126,12 @@ namespace SymeVia
                             return null;
                         }
 
-                        Model.JOB? ds = null;
+                        JOB? ds = null;
                         try
                         {
                             // A row that cannot be mapped is reported and gives null, while the
                             // reader is still closed normally.
-                            ds = Model.JOB.Get(rd);
+                            ds = JOB.Get(rd);
                         }
                         catch (Exception e2)
                         {
@@ -164,7 +164,7 @@ namespace SymeVia
         /// </summary>
         /// <param name="bid">bid</param>
         /// <returns></returns>
-        public override Model.BRANCH? Branch(int bid)
+        public override BRANCH? Branch(int bid)
         {
             if (!Check())
                 return null;
@@ -190,10 +190,10 @@ namespace SymeVia
                             return null;
                         }
 
-                        Model.BRANCH? ds = null;
+                        BRANCH? ds = null;
                         try
                         {
-                            ds = Model.BRANCH.Get(rd);
+                            ds = BRANCH.Get(rd);
                         }
                         catch (Exception e2)
                         {
@@ -309,15 +309,15 @@ namespace SymeVia
                     return false;
 
                 // insert version 
-                Model.VERSION vs = new Model.VERSION();
+                VERSION vs = new VERSION();
                 // The seeded version is the application's latest known version, which Backup also
                 // uses when no version row exists.
-                vs.Name = Model.VERSION.Last().ToString();
+                vs.Name = VERSION.Last().ToString();
                 Insert(vs);
 
                 // insert due date for first install
-                Model.WORKSTATION ws = new Model.WORKSTATION();
-                ws.Type = Model.WORKSTATION.TYPE.DEFAULT;
+                WORKSTATION ws = new WORKSTATION();
+                ws.Type = WORKSTATION.TYPE.DEFAULT;
                 ws.Name = "INSTALL WORKSTATION";
                 ws.Description = "Workstation created during installation process";
                 Insert(ws);
@@ -326,25 +326,25 @@ namespace SymeVia
                 workstation = ws;
 
                 // insert first user
-                Model.USER user = new Model.USER();
+                USER user = new USER();
                 user.Enabled = true;
                 // The install account expires one day after creation.
                 user.Expiry = DateTime.Now.AddDays(1);
                 user.FirstName = "Zalnotec";
                 user.LastName = "Install";
                 user.Login = "INSTALL USER";
-                user.Level = Model.USER.LEVEL.INSTALL;
-                user.Password = Model.USER.HashPassword("CHANGE_ME_INSTALL_PASSWORD");
+                user.Level = USER.LEVEL.INSTALL;
+                user.Password = USER.HashPassword("CHANGE_ME_INSTALL_PASSWORD");
                 Insert(user); // insert user
                 this.user = user;
 
                 // insert global profile
-                Model.PROFILE ps = new Model.PROFILE();
+                PROFILE ps = new PROFILE();
                 ps.Name = "INSTALL PROFILE";
                 Insert(ps); // insert profile
 
                 // insert trace
-                AddTrace(Model.TRACE.ACTION.INSTALL, "NEW INSTALLATION PROCEDURE EXECUTED", string.Empty, string.Empty);
+                AddTrace(TRACE.ACTION.INSTALL, "NEW INSTALLATION PROCEDURE EXECUTED", string.Empty, string.Empty);
 
                 return true;
             }

@@ -227,7 +227,7 @@ namespace SymeVia
             return res;
         }    
         /// <summary>
-        /// Marks every command in the EXECUTING, EXECUTED or SENDED state as ABORTED. The matching
+        /// Marks every command in the RUNNING, EXECUTED or POSTED state as ABORTED. The matching
         /// rows are read in full first and only written back after the reader is closed, since a
         /// connection cannot run an update while a reader is still open on it.
         /// </summary>
@@ -244,12 +244,12 @@ namespace SymeVia
                 {
                     command.Connection = connection;
                     command.CommandText = "SELECT * FROM COMMANDS WHERE CSTATUS=@STATUS1 OR CSTATUS=@STATUS2 OR CSTATUS=@STATUS3";
-                    if (!command.Parameters.Contains("@STATUS1")) command.Parameters.AddWithValue("@STATUS1", (int)COMMAND.STATUS.EXECUTING);
-                    else command.Parameters["@STATUS1"].Value = (int)COMMAND.STATUS.EXECUTING;
+                    if (!command.Parameters.Contains("@STATUS1")) command.Parameters.AddWithValue("@STATUS1", (int)COMMAND.STATUS.RUNNING);
+                    else command.Parameters["@STATUS1"].Value = (int)COMMAND.STATUS.RUNNING;
                     if (!command.Parameters.Contains("@STATUS2")) command.Parameters.AddWithValue("@STATUS2", (int)COMMAND.STATUS.EXECUTED);
                     else command.Parameters["@STATUS2"].Value = (int)COMMAND.STATUS.EXECUTED;
-                    if (!command.Parameters.Contains("@STATUS3")) command.Parameters.AddWithValue("@STATUS3", (int)COMMAND.STATUS.SENDED);
-                    else command.Parameters["@STATUS3"].Value = (int)COMMAND.STATUS.SENDED;
+                    if (!command.Parameters.Contains("@STATUS3")) command.Parameters.AddWithValue("@STATUS3", (int)COMMAND.STATUS.POSTED);
+                    else command.Parameters["@STATUS3"].Value = (int)COMMAND.STATUS.POSTED;
                     command.Prepare();
                     using (DbDataReader reader = command.ExecuteReader())
                     {

@@ -6,10 +6,8 @@ using SymeVia;
 
 namespace SymeVia
 {
-    public class DatabaseMySql : Database
+    public partial class DatabaseMySql : Database
     {
-        private MySqlConnection connection;
-        public bool busy = false;
 
         /// <summary>
         /// Checks every stored record of the same kind as i, in ascending id order. hash turns on

@@ -93,8 +93,8 @@ namespace SymeVia
             VALIDATION val = base.ValidateString(s, notEmpty, length);
             // Base validation runs first, so length and emptiness results take priority; only a
             // string that passes them is checked against the database encoding, and one that
-            // cannot be encoded is reported as APOSTROPHE.
-            return val != VALIDATION.OK ? val : (IsValidString(s) ? VALIDATION.OK : VALIDATION.APOSTROPHE);
+            // cannot be encoded is reported as CHARACTERS.
+            return val != VALIDATION.VALID ? val : (IsValidString(s) ? VALIDATION.VALID : VALIDATION.CHARACTERS);
         }
         private MySqlConnection connection;
         private void Init()

@@ -3,7 +3,6 @@ using System.Data.Common;
 using System.IO.Compression;
 using System.Linq;
 using MySqlConnector;
-using MySql.Backup.MySqlConnector;
 
 namespace SymeVia
 {

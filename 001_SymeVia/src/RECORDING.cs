@@ -51,12 +51,13 @@ namespace SymeVia
                 sha.TransformBlock(hash, 0, hash.Length, null, 0);
             }
 
-            // Received only takes part from V5 on so that hashes of older rows stay valid.
-            if (version >= VERSION.VERSIONS.V5)
+            // Received only takes part from V_4 on so that hashes of older rows stay valid.
+            if (version >= VERSION.VERSIONS.V_4)
             {
                 if (Received.HasValue)
                 {
                     hash = DateBytes(Received.Value);
+                    sha.TransformBlock(hash, 0, hash.Length, null, 0);
                 }
             }
         }

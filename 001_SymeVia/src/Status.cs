@@ -157,7 +157,7 @@ namespace SymeVia
         /// An alarm change is applied only if it is newer than s.When, which value updates also
         /// set. An alarm arriving with the same time as a reading is therefore ignored.
         /// </summary>
-        public bool Update(string unique, DateTime when, ALARM alarm)
+        public bool Update(string unique, DateTime when, STATUS.ALARM alarm)
         {
             if (data == null || cache == null || !cache.ContainsKey(unique)) return false;
             try
