@@ -74,6 +74,22 @@ namespace Tests
         }
 
         [Fact]
+        public void NextRunOfADailyRepeatLiesAfterTheLastRun()
+        {
+            Assert.Equal(At(15, 8), Ranged(new SHIFT.REPEAT()).Next(At(14, 9)));
+        }
+
+        [Fact]
+        public void NextRunIsTheFirstSlotAfterTheLastRunOnADayOfThePattern()
+        {
+            Assert.Equal(At(14, 8), Ranged(new SHIFT.REPEAT()).Next(At(14, 7)));
+            Assert.Equal(At(15, 8), Ranged(new SHIFT.REPEAT_DAY()).Next(At(14, 8)));
+            Assert.Equal(At(15, 8), Ranged(new SHIFT.REPEAT_DAY { Count = 2 }).Next(At(14, 7)));
+            Assert.Equal(At(21, 8), Ranged(new SHIFT.REPEAT_WEEK()).Next(At(18, 9)));
+            Assert.Null(Ranged(new SHIFT.REPEAT_WEEK { End = At(19, 0) }).Next(At(18, 9)));
+        }
+
+        [Fact]
         public void PathExistsAnswersForAFolderAndKeepsItsAnswerForRetrySeconds()
         {
             string dir = Path.Combine(Path.GetTempPath(), "pathexists-" + Guid.NewGuid());

@@ -269,7 +269,8 @@ namespace SymeVia
             #region NEXT METHOD
             /// <summary>
             /// Returns null when there are no time ranges, when Start is MaxValue, or when the
-            /// reference moment is already past End. A null 'when' means now.
+            /// reference moment is already past End, or no day of the pattern comes before End. A
+            /// null 'when' means now.
             /// </summary>
             public virtual DateTime? Next(DateTime? when)
             {
@@ -292,12 +293,11 @@ namespace SymeVia
                 DateTime next = new DateTime(
                     active.Year, active.Month, active.Day,
                     TimeRanges.First().Value.From.Hour, TimeRanges.First().Value.From.Minute, TimeRanges.First().Value.From.Second);
-                next.AddDays(1);
+                if (next <= active) next = next.AddDays(1);
                 // The loop advances one day at a time until a day passes InsideDay and is not
-                // before Start. A pattern that never matches inside the window keeps looping until
-                // AddDays goes past DateTime.MaxValue.
-                while (!InsideDay(next) ||
-                        next < Start) next = next.AddDays(1);
+                // before Start, or until it passes End.
+                while ((!InsideDay(next) ||
+                        next < Start) && next <= End) next = next.AddDays(1);
                 if (next > End) return null;
                 return next;
             }
@@ -473,9 +473,8 @@ namespace SymeVia
             #endregion
             #region NEXT METHOD
             /// <summary>
-            /// Steps in whole intervals of Count days from the reference day, not from Start. The
-            /// first time that is not before the reference moment or before Start is returned.
-            /// Count = 0 would never advance.
+            /// Steps one day at a time to the first day of the pattern; the first time after the
+            /// reference moment and not before Start is returned. Count = 0 throws in inside().
             /// </summary>
             public override DateTime? Next(DateTime? when)
             {
@@ -495,7 +494,7 @@ namespace SymeVia
                 DateTime next = new DateTime(
                     active.Year, active.Month, active.Day,
                     TimeRanges.First().Value.From.Hour, TimeRanges.First().Value.From.Minute, TimeRanges.First().Value.From.Second);
-                while (next < active || next < Start) next = next.AddDays(Count);
+                while (next <= active || next < Start || !inside(next)) next = next.AddDays(1);
                 if (next > End) return null;
                 return next;
             }
