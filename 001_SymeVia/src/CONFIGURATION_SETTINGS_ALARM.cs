@@ -564,10 +564,10 @@ namespace SymeVia
                     if (i == EVENT) pre = "event";
 
 
-                    // Delta pressure is not compared, so a change to it alone adds no entry.
                     if (!config.enables[i].enabled.Equals(enables[i].enabled)) res.Add(new CHANGE(pre + " enabled", config.enables[i].enabled.ToString(), enables[i].enabled.ToString()));
                     if (!config.enables[i].temperature.Equals(enables[i].temperature)) res.Add(new CHANGE(pre + " temperature enabled", config.enables[i].temperature.ToString(), enables[i].temperature.ToString()));
                     if (!config.enables[i].humidity.Equals(enables[i].humidity)) res.Add(new CHANGE(pre + " humidity enabled", config.enables[i].humidity.ToString(), enables[i].humidity.ToString()));
+                    if (!config.enables[i].delta_pressure.Equals(enables[i].delta_pressure)) res.Add(new CHANGE(pre + " delta pressure enabled", config.enables[i].delta_pressure.ToString(), enables[i].delta_pressure.ToString()));
                     if (!config.enables[i].value_nan.Equals(enables[i].value_nan)) res.Add(new CHANGE(pre + " value nan", config.enables[i].value_nan.ToString(), enables[i].value_nan.ToString()));
                     if (!config.enables[i].error.Equals(enables[i].error)) res.Add(new CHANGE(pre + " sensor error", config.enables[i].error.ToString(), enables[i].error.ToString()));
                     if (!config.enables[i].battery.Equals(enables[i].battery)) res.Add(new CHANGE(pre + " battery low", config.enables[i].battery.ToString(), enables[i].battery.ToString()));
