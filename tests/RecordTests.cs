@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Reflection;
 using SymeVia;
 using Xunit;
@@ -99,6 +100,140 @@ namespace Tests
                 Assert.True(db.Delete(i), type);
                 Assert.Null(Read(db, i));
             }
+        }
+
+        [Fact]
+        public void DeletedNameGivesTheFirstFreeSuffixedName()
+        {
+            using DatabaseMySql db = DatabaseInstallTests.Install();
+            Assert.True(db.Insert(new BRANCH { Name = "North{1}" }));
+            Assert.Equal("North{2}", db.DeletedName(new BRANCH { Name = "North" }));
+            Assert.Equal(new string('x', 61) + "{1}", db.DeletedName(new USER { Login = new string('x', 70) }));
+            // A shift is looked up by its alarm user id (column ASAUID).
+            Assert.Equal("7{1}", db.DeletedName(new ALARM_SHIFT { AUId = 7 }));
+            Assert.Equal(string.Empty, db.DeletedName(new ALARM_MUSK()));
+        }
+
+        [Fact]
+        public void FridgesAreReadByBranchProfileAndLink()
+        {
+            using DatabaseMySql db = DatabaseInstallTests.Install();
+            BRANCH b = new BRANCH { Name = "North" };
+            PROFILE p = new PROFILE { Name = "Cold", Max = 8 };
+            Assert.True(db.Insert(b) && db.Insert(p));
+            FRIDGE f = new FRIDGE { Name = "F1", BId = b.Id, PId = p.Id };
+            FRIDGE gone = new FRIDGE { Name = "F0", BId = b.Id, Deleted = true };
+            Assert.True(db.Insert(f) && db.Insert(gone) && db.Insert(new FRIDGEPROFILE { FId = f.Id, PId = p.Id }));
+
+            Assert.Equal(Dump(b), Dump(db.Branch(b.Id)));
+            Assert.Equal(Dump(b), Dump(Assert.Single(db.Branches)));
+            Assert.Equal(Dump(f), Dump(db.Fridge(f.Id)));
+            Assert.Equal(new[] { f.Id }, db.Fridges().Select(x => x.Id));
+            Assert.Equal(new[] { gone.Id, f.Id }, db.Fridges(b).Select(x => x.Id));
+            Assert.Equal(new[] { f.Id }, db.Fridges(b, false).Select(x => x.Id));
+            Assert.Equal(Dump(p), Dump(db.Profile(f)));
+            Assert.Equal(Dump(p), Dump(Assert.Single(db.FridgeProfiles(f))));
+            Assert.Equal(new[] { f.Id }, db.ProfileIsUsed(p));
+            Assert.True(db.RemoveFridgeProfiles(f, p));
+            Assert.Empty(db.FridgeProfiles(f));
+            Assert.Empty(db.ProfileIsUsed(p));
+        }
+
+        [Fact]
+        public void RecordingsAndErrorsOfAFridgeAreReadInTimeOrder()
+        {
+            using DatabaseMySql db = DatabaseInstallTests.Install();
+            FRIDGE f = new FRIDGE { Name = "F1" };
+            Assert.True(db.Insert(f));
+            RECORDING[] r = Enumerable.Range(0, 3).Select(n => new RECORDING { FId = f.Id, When = T.AddMinutes(n), Temperature = n }).ToArray();
+            ERROR old = new ERROR { FId = f.Id, When = T }, last = new ERROR { FId = f.Id, When = T.AddHours(1) };
+            Assert.All(r.Append<ITEM>(new RECORDING { FId = f.Id + 1, When = T.AddMinutes(1) }).Append(old).Append(last), i => Assert.True(db.Insert(i)));
+
+            // Both bounds are exclusive.
+            Assert.Equal(Dump(r[1]), Dump(Assert.Single(db.Recordings(f, r[0].When, r[2].When))));
+            Assert.Equal(r.Select(x => x.Id), db.Recordings(f.Id, T.AddMinutes(-1), T.AddMinutes(3)).Select(x => x.Id));
+            Assert.Equal(new[] { last.Id, old.Id }, db.Errors(f).Select(e => e.Id));
+        }
+
+        [Fact]
+        public void DataloggerAssignmentUpdatesFridgeHistoryAndLogger()
+        {
+            using DatabaseMySql db = DatabaseInstallTests.Install();
+            DateTime expiry = new DateTime(2025, 1, 2, 3, 4, 5);
+            FRIDGE f = new FRIDGE { Name = "F1" };
+            Assert.True(db.Insert(f));
+            // A new logger is stored and assigned.
+            DATALOGGER d = new DATALOGGER { Name = "DL1", Expiry = expiry, BatteryValue = 3.0 };
+            Assert.True(db.UpdateDatalogger(f, d));
+            Assert.Equal(Dump(d), Dump(db.Datalogger(f)));
+            Assert.Equal(Dump(f), Dump(db.Fridge(f.Id)));
+            HISTORY h = Assert.Single(db.History(f));
+            Assert.Equal(("DL1", DateTime.MaxValue), (h.Name, h.To));
+            // A known logger: its battery, then its expiry is updated; no change gives false.
+            Assert.True(db.UpdateDatalogger(f, new DATALOGGER { Name = "DL1", Expiry = expiry, BatteryValue = 2.5 }));
+            Assert.Equal(2.5, db.Datalogger(f).BatteryValue);
+            Assert.True(db.UpdateDatalogger(f, new DATALOGGER { Name = "DL1", Expiry = expiry.AddYears(1), BatteryValue = 2.5 }));
+            Assert.Equal(expiry.AddYears(1), db.Datalogger(f).Expiry);
+            Assert.False(db.UpdateDatalogger(f, new DATALOGGER { Name = "DL1", Expiry = expiry.AddYears(1), BatteryValue = 2.5 }));
+            // A second logger closes the first history entry.
+            DATALOGGER d2 = new DATALOGGER { Name = "DL2", Expiry = expiry, BatteryValue = 3.6 };
+            Assert.True(db.Insert(d2) && db.DataloggerToFridge(f, d2));
+            Assert.Equal(d2.Id, db.Fridge(f.Id).DId);
+            BindingList<HISTORY> hs = db.History(f);
+            Assert.Equal(new[] { "DL1", "DL2" }, hs.Select(x => x.Name));
+            Assert.True(hs[0].To < DateTime.MaxValue && hs[1].To == DateTime.MaxValue);
+            ITEM[] stored = { db.Datalogger(f), db.Fridge(f.Id), hs[0], hs[1], db.Items(typeof(DATALOGGER))[0] };
+            Assert.All(stored, i => Assert.True(i.IsValid(VERSION.Last()), i.GetType().Name));
+        }
+
+        [Fact]
+        public void NodesAreFoundByDeviceSensorAndFridge()
+        {
+            using DatabaseMySql db = DatabaseInstallTests.Install();
+            NODE a0 = new NODE(NODE.TYPE.LORA, "A", 0), a1 = new NODE(NODE.TYPE.LORA, "A", 1) { FId = 5 };
+            NODE b0 = new NODE(NODE.TYPE.LORA, "B", 0) { Deleted = true };
+            Assert.True(db.Insert(a1) && db.Insert(a0) && db.Insert(b0));
+            Assert.Equal(Dump(a1), Dump(db.Node("A", 1)));
+            Assert.Equal(Dump(a1), Dump(db.Node(5)));
+            Assert.Null(db.Node("B", 0));
+            Assert.Equal(new[] { a0.Id }, db.NodesOrphan.Select(n => n.Id));
+            Assert.Equal(new[] { a0.Id, a1.Id }, db.NodesByUId("A").Select(n => n.Id));
+        }
+
+        [Fact]
+        public void UsersWorkstationsAndPermissionsAreListed()
+        {
+            using DatabaseMySql db = DatabaseInstallTests.Install();
+            USER off = new USER { Login = "off", Enabled = false };
+            Assert.True(db.Insert(off) && db.Insert(new USER { Login = "gone", Deleted = true }));
+            Assert.True(db.Insert(new WORKSTATION { Name = "old", Deleted = true }));
+            Assert.Equal(new[] { "INSTALL USER", "off" }, db.Users(true).Select(u => u.Login));
+            Assert.Equal(new[] { "INSTALL USER" }, db.Users(false).Select(u => u.Login));
+            Assert.Equal(new[] { "gone" }, db.DeletedUsers.Select(u => u.Login));
+            Assert.Equal(new[] { "INSTALL WORKSTATION" }, db.Workstations.Select(w => w.Name));
+            // UpdatePermissions replaces the user's permissions.
+            Assert.True(db.UpdatePermissions(off, new BindingList<PERMISSION> { PERMISSION.Encode("off", "South", "F1") }));
+            Assert.True(db.UpdatePermissions(off, new BindingList<PERMISSION> { PERMISSION.Encode("off", "North", "*") }));
+            BindingList<PERMISSION> p = db.Permissions(off);
+            Assert.True(Assert.Single(p).IsValid(VERSION.Last()));
+            Assert.True(off.Permitted(p, "North", "F9"));
+            Assert.False(off.Permitted(p, "South", "F1"));
+        }
+
+        [Fact]
+        public void JobsLicencesAndJobHashesAreRead()
+        {
+            using DatabaseMySql db = DatabaseInstallTests.Install();
+            JOB mine = new JOB { Name = "A", Server = "SRV", Repeat = new SHIFT.REPEAT_DAY() };
+            JOB any = new JOB { Name = "B", Repeat = new SHIFT.REPEAT_WEEK() }, other = new JOB { Name = "C", Server = "X", Repeat = new SHIFT.REPEAT_DAY() };
+            LICENSE l = new LICENSE { MID = "00:11", Count = 2 };
+            Assert.True(db.Insert(mine) && db.Insert(any) && db.Insert(other) && db.Insert(l));
+            Assert.Equal(Dump(any), Dump(db.Job(any.Id)));
+            Assert.Null(db.Job(0));
+            Assert.Equal(new Dictionary<int, string> { { mine.Id, mine.Hash }, { any.Id, any.Hash } }, db.Hashes(typeof(JOB), "SRV"));
+            Assert.Equal(3, db.Hashes(typeof(JOB)).Count);
+            Assert.Equal(Dump(l), Dump(db.Licence("00:11")));
+            Assert.Null(db.Licence("22:33"));
         }
     }
 }

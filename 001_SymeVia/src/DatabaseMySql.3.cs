@@ -422,7 +422,7 @@ namespace SymeVia
                                 break;
                             case ALARM_SHIFT alarm_shift:
                                 newName = alarm_shift.AUId.ToString();
-                                c.CommandText = "SELECT * FROM ALARM_SHIFTS WHERE ASUID=@NAME";
+                                c.CommandText = "SELECT * FROM ALARM_SHIFTS WHERE ASAUID=@NAME";
                                 break;
                             // ALARM_MUSK sets neither a name nor a query. With newName left empty,
                             // the check below returns an empty string at once.
