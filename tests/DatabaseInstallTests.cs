@@ -37,6 +37,8 @@ namespace Tests
             Assert.Equal(user.Id, trace.UId);
             foreach (ITEM i in new ITEM[] { version, workstation, user, profile, trace })
                 Assert.True(i.IsValid(last), i.GetType().Name);
+            // Connect loaded the column sizes that Validate checks (latin1: one byte a character).
+            Assert.Equal(64, database.MaxStringColumnLength("BRANCHES", "BNAME"));
 
             // A second instance connects to the installed database; a clone has its own connection.
             using DatabaseMySql other = new DatabaseMySql(Db.ConnectionString());
