@@ -102,17 +102,16 @@ namespace RalroTor
                 if (!status.ContainsKey(key)) status.Add(key, new Dictionary<string, bool>());
 
                 string key2 = Key2(alarm_status);
-                // Deactivate leaves the stored state as it is; Active and Deactive set the entry
-                // on or off.
+                // NONE leaves the stored state as it is; IN and OUT set the entry on or off.
                 switch (alarm_status.Mode)
                 {
-                    case ALARM_STATUS.MODE.Deactivate:
+                    case ALARM_STATUS.MODE.NONE:
                         break;
-                    case ALARM_STATUS.MODE.Active:
+                    case ALARM_STATUS.MODE.IN:
                         if (!status[key].ContainsKey(key2)) status[key].Add(key2, true);
                         else status[key][key2] = true;
                         break;
-                    case ALARM_STATUS.MODE.Deactive:
+                    case ALARM_STATUS.MODE.OUT:
                         if (!status[key].ContainsKey(key2)) status[key].Add(key2, false);
                         else status[key][key2] = false;
                         break;
@@ -171,7 +170,7 @@ namespace RalroTor
         {
             if (status == null) status = new BRAINBOXES();
 
-            if (alarm_status.Mode == ALARM_STATUS.MODE.Deactivate)
+            if (alarm_status.Mode == ALARM_STATUS.MODE.NONE)
                 return string.Empty;
 
             if (configuration == null)
@@ -181,7 +180,7 @@ namespace RalroTor
                 return not_valid;
             }
 
-            CONFIGURATION_SETTINGS_ALARM_BRAINBOXES_ED038 settings = configuration;
+            CONFIGURATION_SETTINGS_ALARM_BRAINBOXES_ED038 settings = CONFIGURATION_SETTINGS_ALARM_BRAINBOXES_ED038.C4D(configuration);
 
             // Types not listed go to relay 2. When a type is listed more than once, the highest
             // relay wins because the checks run in order 0, 1, 2.

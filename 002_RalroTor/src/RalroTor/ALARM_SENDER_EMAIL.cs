@@ -50,7 +50,7 @@ namespace RalroTor
                     return not_valid;
                 }
 
-                CONFIGURATION_SETTINGS_ALARM_EMAIL_MK settings = configuration;
+                CONFIGURATION_SETTINGS_ALARM_EMAIL_MK settings = CONFIGURATION_SETTINGS_ALARM_EMAIL_MK.C4D(configuration);
 
                 if (settings == null || !settings.Valid)
                 {
@@ -144,7 +144,7 @@ namespace RalroTor
                     return not_valid;
                 }
 
-                CONFIGURATION_SETTINGS_ALARM_EMAIL settings = configuration;
+                CONFIGURATION_SETTINGS_ALARM_EMAIL settings = CONFIGURATION_SETTINGS_ALARM_EMAIL.C4D(configuration);
 
                 if (settings == null || !settings.Valid)
                 {

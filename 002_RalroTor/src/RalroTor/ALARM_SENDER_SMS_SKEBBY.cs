@@ -176,7 +176,7 @@ namespace RalroTor
 
                 // Relies on a conversion from CONFIGURATION to the Skebby settings type, which may
                 // give null; the check below covers both null and invalid settings.
-                CONFIGURATION_SETTINGS_ALARM_SMS_SKEBBY settings = configuration;
+                CONFIGURATION_SETTINGS_ALARM_SMS_SKEBBY settings = CONFIGURATION_SETTINGS_ALARM_SMS_SKEBBY.C4D(configuration);
 
                 if (settings == null || !settings.Valid)
                 {
@@ -244,7 +244,7 @@ namespace RalroTor
                 return null;
             }
 
-            CONFIGURATION_SETTINGS_ALARM_SMS_SKEBBY settings = configuration;
+            CONFIGURATION_SETTINGS_ALARM_SMS_SKEBBY settings = CONFIGURATION_SETTINGS_ALARM_SMS_SKEBBY.C4D(configuration);
 
             if (settings == null || !settings.Valid)
             {
@@ -312,7 +312,7 @@ namespace RalroTor
                 return null;
             }
 
-            CONFIGURATION_SETTINGS_ALARM_SMS_SKEBBY settings = configuration;
+            CONFIGURATION_SETTINGS_ALARM_SMS_SKEBBY settings = CONFIGURATION_SETTINGS_ALARM_SMS_SKEBBY.C4D(configuration);
 
             if (settings == null || !settings.Valid)
             {

@@ -36,7 +36,7 @@ namespace RalroTor
                     return error;
                 }
 
-                SymeVia.CONFIGURATION_SETTINGS_ALARM_SMS_TWILIO settings = SymeVia.CONFIGURATION_SETTINGS_ALARM_SMS_TWILIO.GetSettings(configuration);
+                SymeVia.CONFIGURATION_SETTINGS_ALARM_SMS_TWILIO settings = SymeVia.CONFIGURATION_SETTINGS_ALARM_SMS_TWILIO.C4D(configuration);
 
                 if (settings == null || !settings.Valid)
                 {

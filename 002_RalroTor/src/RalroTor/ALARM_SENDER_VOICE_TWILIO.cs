@@ -39,7 +39,7 @@ namespace RalroTor
                     return error;
                 }
 
-                SymeVia.CONFIGURATION_SETTINGS_ALARM_VOICE_TWILIO settings = SymeVia.CONFIGURATION_SETTINGS_ALARM_VOICE_TWILIO.GetSettings(configuration);
+                SymeVia.CONFIGURATION_SETTINGS_ALARM_VOICE_TWILIO settings = SymeVia.CONFIGURATION_SETTINGS_ALARM_VOICE_TWILIO.C4D(configuration);
 
                 if (settings == null || !settings.Valid)
                 {

@@ -75,7 +75,7 @@ namespace RalroTor
         /// <summary>
         /// Silently returns when no database was given; insert failures are logged, never thrown.
         /// </summary>
-        public void Event(DateTime when, string source, string group, string message, SymeVia.EVENT.TYPE type = SymeVia.EVENT.TYPE.INFORMATION)
+        public void Event(DateTime when, string source, string group, string message, SymeVia.EVENT.TYPE type = SymeVia.EVENT.TYPE.NONE)
         {
             if (data == null)
                 return;
@@ -143,7 +143,7 @@ namespace RalroTor
 
             try
             {
-                data.AddTrace(address.Contains("@") ? SymeVia.TRACE.ACTION.ALARM_EMAIL : SymeVia.TRACE.ACTION.ALARM_VOICE, address + ":" + message, subject, "");
+                data.AddTrace(address.Contains("@") ? SymeVia.TRACE.ACTION.SENT_EMAIL : SymeVia.TRACE.ACTION.ALARM, address + ":" + message, subject, "");
                 return "Trace added";
             }
             catch (Exception error)

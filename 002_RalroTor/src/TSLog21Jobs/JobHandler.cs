@@ -447,7 +447,7 @@ namespace TSLog21Jobs
             finally
             {
                 UpdateJob(job, DateTime.Now);
-                database.AddTrace(SymeVia.TRACE.ACTION.JOB_PRINT, lastResult, job.LastRun.HasValue ? job.LastRun.Value.ToString() : String.Empty, job.NextRun.HasValue ? job.NextRun.Value.ToString() : String.Empty);
+                database.AddTrace(SymeVia.TRACE.ACTION.SERVICE_PRINT, lastResult, job.LastRun.HasValue ? job.LastRun.Value.ToString() : String.Empty, job.NextRun.HasValue ? job.NextRun.Value.ToString() : String.Empty);
             }
         }
 
@@ -514,13 +514,13 @@ namespace TSLog21Jobs
                     case SymeVia.JOB.FORMAT.PDF:
                         extension = "PDF";
                         break;
-                    case SymeVia.JOB.FORMAT.XLSX:
+                    case SymeVia.JOB.FORMAT.XLS:
                         extension = "XLS";
                         break;
                     case SymeVia.JOB.FORMAT.CSV:
                         extension = "CSV";
                         break;
-                    case SymeVia.JOB.FORMAT.DOCX:
+                    case SymeVia.JOB.FORMAT.RTF:
                         // DOCX jobs render as RTF and are saved with a .RTF suffix.
                         extension = "RTF";
                         break;
@@ -603,7 +603,7 @@ namespace TSLog21Jobs
             finally
             {
                 UpdateJob(job, DateTime.Now);
-                database.AddTrace(SymeVia.TRACE.ACTION.JOB_FILE, lastResult, job.LastRun.HasValue ? job.LastRun.Value.ToString() : String.Empty, job.NextRun.HasValue ? job.NextRun.Value.ToString() : String.Empty);
+                database.AddTrace(SymeVia.TRACE.ACTION.SERVICE_FILE, lastResult, job.LastRun.HasValue ? job.LastRun.Value.ToString() : String.Empty, job.NextRun.HasValue ? job.NextRun.Value.ToString() : String.Empty);
             }
         }
 
@@ -653,7 +653,7 @@ namespace TSLog21Jobs
 
             // This check and the address check run before the try/finally, so failing them does
             // not update the job or add a trace.
-            SymeVia.CONFIGURATION configuration = database.Configuration(SymeVia.CONFIGURATION.TYPE.SENDER_EMAIL);
+            SymeVia.CONFIGURATION configuration = database.Configuration(SymeVia.CONFIGURATION.TYPE.ALARM_SENDER_EMAIL_MK);
             if (configuration == null)
             {
                 lastResult = "No EMail sender configured";
@@ -675,13 +675,13 @@ namespace TSLog21Jobs
                     case SymeVia.JOB.FORMAT.PDF:
                         format = "PDF";
                         break;
-                    case SymeVia.JOB.FORMAT.XLSX:
+                    case SymeVia.JOB.FORMAT.XLS:
                         format = "XLS";
                         break;
                     case SymeVia.JOB.FORMAT.CSV:
                         format = "CSV";
                         break;
-                    case SymeVia.JOB.FORMAT.DOCX:
+                    case SymeVia.JOB.FORMAT.RTF:
                         format = "RTF";
                         break;
                     case SymeVia.JOB.FORMAT.XPS:
@@ -728,7 +728,7 @@ namespace TSLog21Jobs
             {
                 UpdateJob(job, DateTime.Now);
                 // Email runs are traced with the file action code.
-                database.AddTrace(SymeVia.TRACE.ACTION.JOB_FILE, lastResult, job.LastRun.HasValue ? job.LastRun.Value.ToString() : String.Empty, job.NextRun.HasValue ? job.NextRun.Value.ToString() : String.Empty);
+                database.AddTrace(SymeVia.TRACE.ACTION.SERVICE_FILE, lastResult, job.LastRun.HasValue ? job.LastRun.Value.ToString() : String.Empty, job.NextRun.HasValue ? job.NextRun.Value.ToString() : String.Empty);
             }
         }
 
