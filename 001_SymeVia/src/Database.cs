@@ -724,7 +724,7 @@ namespace SymeVia
                                     if (u != null && u.Deleted == false && u.Enabled == true)
                                     {
                                         SHIFT sh = new SHIFT(AlarmUserShifts(au.Id));
-                                        if (sh.Inside(DateTime.Now) && !alarmusers.ContainsKey(m.DestinationId))
+                                        if (sh.Inside(DateTime.Now) && !alarmusers.ContainsKey(au.Id))
                                         {
                                             if (!alarmusers.ContainsKey(au.Id))
                                                 alarmusers.Add(au.Id, u);

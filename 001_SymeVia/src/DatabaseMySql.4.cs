@@ -437,18 +437,20 @@ namespace SymeVia
                 {
                     command.Connection = connection;
                     // One OR term per group id. For groups 4 and 7 the text becomes "... WHERE
-                    // AMAUID=@AUID OR AMAGID=@AGID1 OR AMAGID=@AGID2". With no groups only the
-                    // user's own masks are matched.
-                    StringBuilder s = new StringBuilder("SELECT * FROM ALARM_MUSKS WHERE AMAUID=@AUID");
+                    // (AMDESTINATION=@USER AND AMDESTINATIONID=@AUID) OR (AMDESTINATION=@GROUP AND
+                    // AMDESTINATIONID=@AGID1) OR (...@AGID2)". With no groups only the user's own masks are matched.
+                    StringBuilder s = new StringBuilder("SELECT * FROM ALARM_MUSKS WHERE (AMDESTINATION=@USER AND AMDESTINATIONID=@AUID)");
                     int n = 1;
                     foreach (int i in l)
                     {
-                        s.Append(" OR AMAGID=@AGID" + n.ToString());
+                        s.Append(" OR (AMDESTINATION=@GROUP AND AMDESTINATIONID=@AGID" + n.ToString() + ")");
                         n++;
                     }
                     command.CommandText = s.ToString();
                     if (!command.Parameters.Contains("@AUID")) command.Parameters.AddWithValue("@AUID", id);
                     else command.Parameters["@AUID"].Value = id;
+                    command.Parameters.AddWithValue("@USER", (int)ALARM_MUSK.DESTINATION.USER);
+                    command.Parameters.AddWithValue("@GROUP", (int)ALARM_MUSK.DESTINATION.GROUP);
                     // Numbering restarts at 1 so @AGIDn lines up with the nth group id in the same
                     // list used to build the text.
                     n = 1;
@@ -746,7 +748,7 @@ namespace SymeVia
             {
                 // The time condition and its parameter are added together; both depend on the same
                 // MaxValue test, so the text and the parameter set always agree.
-                string cs = !when.Equals(DateTime.MaxValue) ? " AND ASFROM>@WHEN AND ASTO<@WHEN" : string.Empty;
+                string cs = !when.Equals(DateTime.MaxValue) ? " AND ASFROM<=@WHEN AND ASTO>=@WHEN" : string.Empty;
                 busy = true;
                 using (MySqlCommand command = new MySqlCommand("SELECT * FROM ALARM_SHIFTS WHERE ASAUID=@AUID" + cs + " ORDER BY ASFROM", connection))
                 {
