@@ -176,7 +176,7 @@ namespace Tests
             Assert.Equal(expiry.AddYears(1), db.Datalogger(f).Expiry);
             Assert.False(db.UpdateDatalogger(f, new DATALOGGER { Name = "DL1", Expiry = expiry.AddYears(1), BatteryValue = 2.5 }));
             // A second logger closes the first history entry.
-            DATALOGGER d2 = new DATALOGGER { Name = "DL2", Expiry = expiry, BatteryValue = 3.6 };
+            DATALOGGER d2 = new DATALOGGER { Name = "DL2", Expiry = expiry }; // no battery reading (NaN)
             Assert.True(db.Insert(d2) && db.DataloggerToFridge(f, d2));
             Assert.Equal(d2.Id, db.Fridge(f.Id).DId);
             BindingList<HISTORY> hs = db.History(f);

@@ -453,9 +453,10 @@ namespace SymeVia
                             c.Parameters.AddWithValue("@EXPIRY", _DATALOGGER.Expiry);
                             // Unlike STATUS, a NaN battery value is written as 0 rather than NULL.
                             // After a round trip, a stored 0 cannot be told apart from a missing
-                            // value. HISTORY below follows the same rule.
+                            // value. The record takes the 0 too, so its hash matches the row.
+                            // HISTORY below follows the same rule.
                             c.Parameters.AddWithValue("@BATTERYVALUE",
-                                                      double.IsNaN(_DATALOGGER.BatteryValue) ? 0 : _DATALOGGER.BatteryValue);
+                                                      double.IsNaN(_DATALOGGER.BatteryValue) ? (_DATALOGGER.BatteryValue = 0) : _DATALOGGER.BatteryValue);
                             break;
                         case HISTORY _HISTORY:
                             c.Parameters.AddWithValue("@FID", _HISTORY.FId);
@@ -469,7 +470,7 @@ namespace SymeVia
                             c.Parameters.AddWithValue("@NAME", _HISTORY.Name);
                             c.Parameters.AddWithValue("@EXPIRY", _HISTORY.Expiry);
                             c.Parameters.AddWithValue("@BATTERYVALUE",
-                                                      double.IsNaN(_HISTORY.BatteryValue) ? 0 : _HISTORY.BatteryValue);
+                                                      double.IsNaN(_HISTORY.BatteryValue) ? (_HISTORY.BatteryValue = 0) : _HISTORY.BatteryValue);
                             break;
                         case ERROR _ERROR:
                             c.Parameters.AddWithValue("@FID", _ERROR.FId);

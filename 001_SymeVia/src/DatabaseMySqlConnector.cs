@@ -262,7 +262,8 @@ namespace SymeVia
                             q.Parameters.AddWithValue("@EXPIRY", o.Expiry);
                             // Unlike STATUS, a NaN battery value is stored as 0.0 here rather than
                             // NULL, so a read-back value of 0 cannot be told apart from "unknown".
-                            q.Parameters.AddWithValue("@BATTERYVALUE", double.IsNaN(o.BatteryValue) ? 0.0 : o.BatteryValue); break;
+                            // The record takes the 0 too, so the hash written below matches the row.
+                            q.Parameters.AddWithValue("@BATTERYVALUE", double.IsNaN(o.BatteryValue) ? (o.BatteryValue = 0.0) : o.BatteryValue); break;
                         case HISTORY o:
                             q.Parameters.AddWithValue("@FID", o.FId);
                             q.Parameters.AddWithValue("@FROM", o.From);
@@ -272,7 +273,7 @@ namespace SymeVia
                             if (o.To != DateTime.MaxValue) q.Parameters.AddWithValue("@TO", o.To); else q.Parameters.AddWithValue("@TO", DBNull.Value);
                             q.Parameters.AddWithValue("@NAME", o.Name);
                             q.Parameters.AddWithValue("@EXPIRY", o.Expiry);
-                            q.Parameters.AddWithValue("@BATTERYVALUE", double.IsNaN(o.BatteryValue) ? 0.0 : o.BatteryValue); break;
+                            q.Parameters.AddWithValue("@BATTERYVALUE", double.IsNaN(o.BatteryValue) ? (o.BatteryValue = 0.0) : o.BatteryValue); break;
                         case ERROR o:
                             q.Parameters.AddWithValue("@FID", o.FId);
                             q.Parameters.AddWithValue("@WHEN", o.When);
