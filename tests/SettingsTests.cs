@@ -26,6 +26,11 @@ namespace Tests
                 ReportOverscanTop = -1, ReportOverscanLeft = 2, ReportOverscanBottom = 3, ReportOverscanRight = 4 };
             user.Signature.SignatureMode = CONFIGURATION_SETTINGS_USER.SIGNATURE.SIGNATURE_MODE.LAST;
             user.Signature.SignatureName = true;
+            var tslog = new CONFIGURATION_SETTINGS_TSLOG21(WHEN) { NoDataAlarmHours = 3, BatteryCheck = false, LogoutTimeout = 9,
+                Enableprofiles = true, EnableAdvancedGraphCustomizations = true, ShowReceived = true, PrintTable = true, ExitOnIdle = true };
+            tslog.setGroupLabel("en", "Room"); tslog.setGroupLabel("it", "Stanza"); tslog.setSensorLabel("EN", "Fridge"); tslog.setSensorLabel("IT", "Frigo");
+            tslog.BannedLogins.Tryouts = 5;
+            tslog.BannedLogins.Update("ann", true);
 
             var cases = new (CONFIGURATION_SETTINGS set, CONFIGURATION.TYPE type, Func<CONFIGURATION, CONFIGURATION_SETTINGS> read, CONFIGURATION_SETTINGS fresh, int changes)[] {
                 (alarm, CONFIGURATION.TYPE.ALARM_GENERAL, CONFIGURATION_SETTINGS_ALARM.C4D, new CONFIGURATION_SETTINGS_ALARM(WHEN), 15),
@@ -44,14 +49,34 @@ namespace Tests
                 (new CONFIGURATION_SETTINGS_WORKSTATION(WHEN) { RootFolder = "r", LastUserName = "l", ToggleUnitSeconds = 4,
                     ToggleVisualizationSeconds = 5, CycleVisualizations = true, DelayMinutes = 6 },
                     CONFIGURATION.TYPE.WORSTATION, CONFIGURATION_SETTINGS_WORKSTATION.C4D, null, 6),
+                (tslog, CONFIGURATION.TYPE.TSLOG21, CONFIGURATION_SETTINGS_TSLOG21.C4D, null, 13),
+                (new CONFIGURATION_SETTINGS_GATEWAY(WHEN) { Api_version = "2", GatewayID = "g" },
+                    CONFIGURATION.TYPE.GATEWAY, CONFIGURATION_SETTINGS_GATEWAY.C4D, null, 2),
             };
             foreach (var c in cases)
             {
                 CONFIGURATION_SETTINGS back = c.read(new CONFIGURATION(c.type) { Data = c.set.Data });
                 Assert.Equal(c.set.Data, back.Data);
                 Assert.Equal(c.changes, (c.fresh == null ? c.set.Changes() : back.Changes(c.fresh)).Count);
-                Assert.Null(c.read(new CONFIGURATION(CONFIGURATION.TYPE.GATEWAY) { Data = c.set.Data }));
+                Assert.Null(c.read(new CONFIGURATION(CONFIGURATION.TYPE.NONE) { Data = c.set.Data }));
             }
+        }
+
+        [Fact]
+        public void ALoginIsBannedAfterItsTryoutsUntilTheTimeoutOrAValidLogin()
+        {
+            var banned = new CONFIGURATION_SETTINGS_TSLOG21(WHEN).BannedLogins;
+            for (int i = 0; i < 2; i++) banned.Update("ann", true);
+            Assert.Equal(TimeSpan.Zero, banned.IsBanned("ann"));
+            banned.Update("ann", true);
+            Assert.InRange(banned.IsBanned("ann").TotalSeconds, 600, 658);
+            Assert.Equal(3, banned.FailedLoginCount("ann"));
+            banned.Logins["ann"].LastFailedLogin = DateTime.Now.AddMinutes(-11);
+            Assert.Equal(TimeSpan.Zero, banned.IsBanned("ann"));
+            banned.Update("ann", true);
+            banned.Update("ann", false);
+            Assert.Equal((0, TimeSpan.Zero), (banned.FailedLoginCount("ann"), banned.IsBanned("ann")));
+            Assert.Equal(TimeSpan.Zero, banned.IsBanned("bob"));
         }
     }
 }
