@@ -183,9 +183,8 @@ namespace SymeVia
                         {
                             try
                             {
-                                // Every row is read as a RECORDING regardless of t, so only tables
-                                // whose rows RECORDING.Get can parse produce items.
-                                RECORDING x = RECORDING.Get(reader);
+                                // Each row is read by the static Get of t, as Items does.
+                                ITEM x = (ITEM)t.GetMethod("Get").Invoke(null, new object[] { reader });
                                 // A row that fails to parse is skipped and logged, and the rest of
                                 // the page is still read.
                                 if (x != null)

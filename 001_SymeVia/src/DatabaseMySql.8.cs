@@ -22,9 +22,9 @@ namespace SymeVia
             int last = -1;
             List<TRACE> errors = new List<TRACE>();
 
-            // Verification runs only when Check() returns false. Otherwise no query is issued and
-            // only the summary entry is returned.
-            if (!Check())
+            // Verification runs only when Check() finds a working connection. Otherwise no query
+            // is issued and only the summary entry is returned.
+            if (Check())
             {
                 try
                 {

@@ -33,7 +33,7 @@ namespace SymeVia
                         case RECEIVED_NODE _i:
                             // Ordering by the key column is required because gap detection
                             // compares each key with the key of the row before it.
-                            cmd = new MySqlConnector.MySqlCommand("SELECT * FROM RECEIVED_NODE ORDER BY RNID", connection);
+                            cmd = new MySqlConnector.MySqlCommand("SELECT * FROM RECEIVED_NODES ORDER BY RNID", connection);
                             break;
                         case LICENSE _i:
                             cmd = new MySqlConnector.MySqlCommand("SELECT * FROM LICENSES ORDER BY LID", connection);
@@ -48,7 +48,7 @@ namespace SymeVia
                             cmd = new MySqlConnector.MySqlCommand("SELECT * FROM ALARM_GROUPS ORDER BY AGID", connection);
                             break;
                         case ALARM_GROUP_USER _a:
-                            cmd = new MySqlConnector.MySqlCommand("SELECT * FROM ALARM_GROUP_USER ORDER BY AGUID", connection);
+                            cmd = new MySqlConnector.MySqlCommand("SELECT * FROM ALARM_GROUP_USERS ORDER BY AGUID", connection);
                             break;
                         case ALARM_USER _a:
                             cmd = new MySqlConnector.MySqlCommand("SELECT * FROM ALARM_USERS ORDER BY AUID", connection);
