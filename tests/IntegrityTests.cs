@@ -47,5 +47,32 @@ namespace Tests
             database.Rehash(typeof(ALARM_GROUP_USER), new Progress(), VERSION.Last(), false, VERSION.VERSIONS.V_NONE);
             foreach (Func<ITEM, bool> v in clean) Assert.True(v(new ALARM_GROUP_USER()));
         }
+
+        [Fact]
+        public void UpgradeBringsOlderDatabaseToLastVersion()
+        {
+            using DatabaseMySql database = DatabaseInstallTests.Install();
+            Assert.True(database.Insert(new RECORDING { FId = 1 }));
+            // First a V_1 database without the newer columns, then the current schema stamped V_1:
+            // the scripts must bring the first up and leave the second as it is.
+            foreach (string older in new[] { "ALTER TABLE FRIDGES DROP FDELTAPRESSURE; ALTER TABLE ERRORS DROP EMODE; " +
+                "ALTER TABLE PROFILES DROP PPMAX, DROP PPMIN, DROP PPMAXHYST, DROP PPMINHYST; ALTER TABLE RECORDINGS DROP RRECEIVED;", "" })
+            {
+                Sql(older + "UPDATE VERSIONS SET VNAME='V_1'");
+                Assert.True(database.UpgradeDatabaseRequired());
+                Progress progress = new Progress();
+                Assert.True(database.UpgradeDatabase(progress));
+                // A failed script logs its bare message, a failed rehash "Exception:".
+                Assert.All(progress.Lines, l => Assert.Matches(@"^(\t(?!\t*Exception)|Upgrade database started|Current software|Start database|Adding updated)", l));
+                Assert.False(database.UpgradeDatabaseRequired());
+                Assert.Equal(VERSION.Last().ToString(), database.Versions.Last().Name);
+                foreach (Type t in new[] { typeof(RECORDING), typeof(PROFILE) })
+                    Assert.True(Assert.Single(database.Items(t)).IsValid(VERSION.Last()), t.Name);
+            }
+            using DatabaseMySql fresh = new DatabaseMySql(Db.ConnectionString());
+            Assert.True(fresh.Connect());
+            foreach (string c in new[] { "FRIDGES.FDELTAPRESSURE", "ERRORS.EMODE", "PROFILES.PPMINHYST", "RECORDINGS.RRECEIVED" })
+                Assert.Equal(VALIDATION.VALID, fresh.Validate(c.Split('.')[0], c.Split('.')[1], 0));
+        }
     }
 }
