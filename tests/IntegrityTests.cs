@@ -74,5 +74,41 @@ namespace Tests
             foreach (string c in new[] { "FRIDGES.FDELTAPRESSURE", "ERRORS.EMODE", "PROFILES.PPMINHYST", "RECORDINGS.RRECEIVED" })
                 Assert.Equal(VALIDATION.VALID, fresh.Validate(c.Split('.')[0], c.Split('.')[1], 0));
         }
+
+        [Fact]
+        public void RestoreBringsBackRowDeletedAfterBackup()
+        {
+            using DatabaseMySql database = DatabaseInstallTests.Install();
+            Assert.True(database.Insert(new BRANCH { Name = "North", Label = "N", Reference = "R" }));
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            int reports = 0;
+            string file = database.Backup(folder, (p, s) => reports++);
+            Assert.True(File.Exists(file));
+            Assert.True(reports > 0);
+
+            Sql("DELETE FROM BRANCHES");
+            Assert.Empty(database.Items(typeof(BRANCH)));
+            Assert.True(database.Restore(file, null));
+            BRANCH b = Assert.IsType<BRANCH>(Assert.Single(database.Items(typeof(BRANCH))));
+            Assert.Equal("North", b.Name);
+            Assert.True(b.IsValid(VERSION.Last()));
+            // A folder that cannot be made or a missing file is reported, not thrown.
+            Assert.Equal(string.Empty, database.Backup(Path.Combine(file, "x"), null));
+            Assert.False(database.Restore(Path.Combine(folder, "none.sql"), null));
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void ValidateAnswersFromInstalledSchema()
+        {
+            using DatabaseMySql database = DatabaseInstallTests.Install();
+            Assert.Equal(128, database.MaxStringColumnLength("TRACES", "TWHAT"));
+            Assert.Equal(short.MaxValue, database.MaxStringColumnLength("TRACES", "TNONE"));
+            Assert.Equal(VALIDATION.VALID, database.Validate("TRACES", "TWHAT", new string('à', 128), true));
+            Assert.Equal(VALIDATION.EMPTY, database.Validate("TRACES", "TWHAT", "", true));
+            Assert.Equal(VALIDATION.LENGTH, database.Validate("TRACES", "TWHAT", new string('a', 129)));
+            Assert.Equal(VALIDATION.CHARACTERS, database.Validate("TRACES", "TWHAT", "5 €"));
+            Assert.Equal(VALIDATION.ERROR, database.Validate("TRACES", "TNONE", "x"));
+        }
     }
 }
