@@ -1,0 +1,114 @@
+using MySqlConnector;
+using SymeVia;
+using Xunit;
+using static SymeVia.Database;
+
+namespace Tests
+{
+    public class IntegrityTests
+    {
+        class Progress : DatabaseUpgradeProgressInterface
+        {
+            public List<string> Lines = new List<string>();
+            public void Log(string s) => Lines.Add(s);
+            public void CurrentProgress(int p) { }
+            public void OverallProgress(int p) { }
+        }
+
+        /// <summary>Plain SQL on the installed database, behind the code's back.</summary>
+        static void Sql(string sql)
+        {
+            using MySqlConnection c = new MySqlConnection(Db.ConnectionString());
+            c.Open();
+            c.ChangeDatabase("TSLog21");
+            new MySqlCommand(sql, c).ExecuteNonQuery();
+        }
+
+        [Fact]
+        public void VerifyReportsChangedRowAndRehashMendsIt()
+        {
+            using DatabaseMySql database = DatabaseInstallTests.Install();
+            WORKSTATION w = database.Workstations[0];
+            USER u = database.Users()[0];
+            // Both overloads; true when the table reads clean.
+            Func<ITEM, bool>[] clean =
+            {
+                i => Assert.Single(database.Verify(w, u, i, true, true, DateTime.MinValue, DateTime.MaxValue)).What.StartsWith("No "),
+                i => Assert.Single(database.Verify(i, true, true, DateTime.MinValue, DateTime.MaxValue)).What.StartsWith("No "),
+            };
+            for (int k = 1; k <= 2; k++) Assert.True(database.Insert(new ALARM_GROUP_USER { GId = k, UId = k }));
+            Sql("UPDATE ALARM_GROUP_USERS SET AGUAUID=9 WHERE AGUID=2");
+
+            foreach (Func<ITEM, bool> v in clean)
+            {
+                Assert.True(v(new USER()));
+                Assert.False(v(new ALARM_GROUP_USER()));
+            }
+            database.Rehash(typeof(ALARM_GROUP_USER), new Progress(), VERSION.Last(), false, VERSION.VERSIONS.V_NONE);
+            foreach (Func<ITEM, bool> v in clean) Assert.True(v(new ALARM_GROUP_USER()));
+        }
+
+        [Fact]
+        public void UpgradeBringsOlderDatabaseToLastVersion()
+        {
+            using DatabaseMySql database = DatabaseInstallTests.Install();
+            Assert.True(database.Insert(new RECORDING { FId = 1 }));
+            // First a V_1 database without the newer columns, then the current schema stamped V_1:
+            // the scripts must bring the first up and leave the second as it is.
+            foreach (string older in new[] { "ALTER TABLE FRIDGES DROP FDELTAPRESSURE; ALTER TABLE ERRORS DROP EMODE; " +
+                "ALTER TABLE PROFILES DROP PPMAX, DROP PPMIN, DROP PPMAXHYST, DROP PPMINHYST; ALTER TABLE RECORDINGS DROP RRECEIVED;", "" })
+            {
+                Sql(older + "UPDATE VERSIONS SET VNAME='V_1'");
+                Assert.True(database.UpgradeDatabaseRequired());
+                Progress progress = new Progress();
+                Assert.True(database.UpgradeDatabase(progress));
+                // A failed script logs its bare message, a failed rehash "Exception:".
+                Assert.All(progress.Lines, l => Assert.Matches(@"^(\t(?!\t*Exception)|Upgrade database started|Current software|Start database|Adding updated)", l));
+                Assert.False(database.UpgradeDatabaseRequired());
+                Assert.Equal(VERSION.Last().ToString(), database.Versions.Last().Name);
+                foreach (Type t in new[] { typeof(RECORDING), typeof(PROFILE) })
+                    Assert.True(Assert.Single(database.Items(t)).IsValid(VERSION.Last()), t.Name);
+            }
+            using DatabaseMySql fresh = new DatabaseMySql(Db.ConnectionString());
+            Assert.True(fresh.Connect());
+            foreach (string c in new[] { "FRIDGES.FDELTAPRESSURE", "ERRORS.EMODE", "PROFILES.PPMINHYST", "RECORDINGS.RRECEIVED" })
+                Assert.Equal(VALIDATION.VALID, fresh.Validate(c.Split('.')[0], c.Split('.')[1], 0));
+        }
+
+        [Fact]
+        public void RestoreBringsBackRowDeletedAfterBackup()
+        {
+            using DatabaseMySql database = DatabaseInstallTests.Install();
+            Assert.True(database.Insert(new BRANCH { Name = "North", Label = "N", Reference = "R" }));
+            string folder = Directory.CreateTempSubdirectory().FullName;
+            int reports = 0;
+            string file = database.Backup(folder, (p, s) => reports++);
+            Assert.True(File.Exists(file));
+            Assert.True(reports > 0);
+
+            Sql("DELETE FROM BRANCHES");
+            Assert.Empty(database.Items(typeof(BRANCH)));
+            Assert.True(database.Restore(file, null));
+            BRANCH b = Assert.IsType<BRANCH>(Assert.Single(database.Items(typeof(BRANCH))));
+            Assert.Equal("North", b.Name);
+            Assert.True(b.IsValid(VERSION.Last()));
+            // A folder that cannot be made or a missing file is reported, not thrown.
+            Assert.Equal(string.Empty, database.Backup(Path.Combine(file, "x"), null));
+            Assert.False(database.Restore(Path.Combine(folder, "none.sql"), null));
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void ValidateAnswersFromInstalledSchema()
+        {
+            using DatabaseMySql database = DatabaseInstallTests.Install();
+            Assert.Equal(128, database.MaxStringColumnLength("TRACES", "TWHAT"));
+            Assert.Equal(short.MaxValue, database.MaxStringColumnLength("TRACES", "TNONE"));
+            Assert.Equal(VALIDATION.VALID, database.Validate("TRACES", "TWHAT", new string('à', 128), true));
+            Assert.Equal(VALIDATION.EMPTY, database.Validate("TRACES", "TWHAT", "", true));
+            Assert.Equal(VALIDATION.LENGTH, database.Validate("TRACES", "TWHAT", new string('a', 129)));
+            Assert.Equal(VALIDATION.CHARACTERS, database.Validate("TRACES", "TWHAT", "5 €"));
+            Assert.Equal(VALIDATION.ERROR, database.Validate("TRACES", "TNONE", "x"));
+        }
+    }
+}
