@@ -44,7 +44,7 @@ namespace Tests
         [Fact]
         public void FileJobWritesTheFilledReportUnderTheExpandedNameAndSchedulesTheNextDailyRun()
         {
-            DatabaseMySql database = RalroTorTests.Installed();
+            using DatabaseMySql database = DatabaseInstallTests.Install();
             string dir = Path.Combine(Path.GetTempPath(), "jobs-" + Guid.NewGuid());
             string file = Path.Combine(dir, "r_" + DateTime.Now.Year + ".CSV");
             Ran(database, Stored(database, JOB.ACTION.FILE, Path.Combine(dir, "r_%YEAR%.txt")), "Written file " + file, TRACE.ACTION.SERVICE_FILE);
@@ -55,11 +55,11 @@ namespace Tests
         public void EmailJobMailsTheReportAsAnAttachmentAndFailsWithoutSendingToANonAddress()
         {
             using SimpleSmtpServer server = Configuration.Configure().WithAddress(IPAddress.Loopback).WithPort(20255).Build();
-            DatabaseMySql database = RalroTorTests.Installed();
+            using DatabaseMySql database = DatabaseInstallTests.Install();
             var settings = new CONFIGURATION_SETTINGS_ALARM_EMAIL_MK(DateTime.Now) { From = "tslog@example.com", Smtp = "127.0.0.1", Port = 20255 };
             Assert.True(database.Insert(new CONFIGURATION(CONFIGURATION.TYPE.ALARM_SENDER_EMAIL_MK) { Data = settings.Data }));
 
-            Ran(database, Stored(database, JOB.ACTION.EMAIL, "boss@example.com"), "Message sent to boss@example.com", TRACE.ACTION.SERVICE_FILE);
+            Ran(database, Stored(database, JOB.ACTION.EMAIL, "boss@example.com"), "Message sent to boss@example.com", TRACE.ACTION.SERVICE_EMAIL);
             var mail = MimeKit.MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(Assert.Single(server.ReceivedEmail).Data)));
             var attachment = (MimeKit.MimePart)mail.Attachments.Single();
             using var content = new MemoryStream();
@@ -82,7 +82,7 @@ namespace Tests
         [Fact]
         public void PrintJobPrintsToTheNamedQueueOrElseToTheDefault()
         {
-            DatabaseMySql database = RalroTorTests.Installed();
+            using DatabaseMySql database = DatabaseInstallTests.Install();
             int reports = Queued("REPORTS"), standard = Queued("TSLOG21");
             Ran(database, Stored(database, JOB.ACTION.PRINT, "reports"), "Report printed to REPORTS", TRACE.ACTION.SERVICE_PRINT);
             Ran(database, Stored(database, JOB.ACTION.PRINT, "nowhere"), "Report printed to TSLOG21", TRACE.ACTION.SERVICE_PRINT);
@@ -92,7 +92,7 @@ namespace Tests
         [Fact]
         public void DisabledJobOrOneWithoutAReportIsNotRunAndKeepsItsRecord()
         {
-            DatabaseMySql database = RalroTorTests.Installed();
+            using DatabaseMySql database = DatabaseInstallTests.Install();
             JOB disabled = Stored(database, JOB.ACTION.FILE, "/tmp/x"), empty = Stored(database, JOB.ACTION.FILE, "/tmp/x", false);
             disabled.Enabled = false;
             Assert.True(database.Update(disabled));

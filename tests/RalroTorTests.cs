@@ -1,4 +1,3 @@
-using System.Text;
 using RalroTor;
 using SymeVia;
 using Xunit;
@@ -7,19 +6,10 @@ namespace Tests
 {
     public class RalroTorTests
     {
-        /// <summary>A freshly installed TSLog21 database on the test server.</summary>
-        internal static DatabaseMySql Installed()
-        {
-            DatabaseMySql database = new DatabaseMySql();
-            StringBuilder log = new StringBuilder();
-            Assert.True(database.CreateDatabase(log, Db.ConnectionString()), log.ToString());
-            return database;
-        }
-
         [Fact]
         public void TraceAndEventSendersWriteWhatTracesAndEventsReadBack()
         {
-            DatabaseMySql database = Installed();
+            using DatabaseMySql database = DatabaseInstallTests.Install();
             DateTime from = DateTime.Now.AddMinutes(-1), to = DateTime.Now.AddMinutes(1);
 
             Assert.Equal("Trace added", new ALARM_SENDER_TRACE(null, null, database).Send("a@b.it", "too warm", "fridge 1"));

@@ -18,7 +18,7 @@ namespace Tests
         /// <summary>Stores the settings as a caller does and reads them back.</summary>
         static CONFIGURATION Stored(CONFIGURATION.TYPE type, CONFIGURATION_SETTINGS settings)
         {
-            DatabaseMySql database = RalroTorTests.Installed();
+            using DatabaseMySql database = DatabaseInstallTests.Install();
             Assert.True(database.Insert(new CONFIGURATION(type) { Data = settings.Data }));
             return database.Configuration(type);
         }

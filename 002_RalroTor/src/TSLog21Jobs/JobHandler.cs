@@ -727,8 +727,7 @@ namespace TSLog21Jobs
             finally
             {
                 UpdateJob(job, DateTime.Now);
-                // Email runs are traced with the file action code.
-                database.AddTrace(SymeVia.TRACE.ACTION.SERVICE_FILE, lastResult, job.LastRun.HasValue ? job.LastRun.Value.ToString() : String.Empty, job.NextRun.HasValue ? job.NextRun.Value.ToString() : String.Empty);
+                database.AddTrace(SymeVia.TRACE.ACTION.SERVICE_EMAIL, lastResult, job.LastRun.HasValue ? job.LastRun.Value.ToString() : String.Empty, job.NextRun.HasValue ? job.NextRun.Value.ToString() : String.Empty);
             }
         }
 
