@@ -60,7 +60,7 @@ namespace Tests
             Assert.True(database.Insert(new CONFIGURATION(CONFIGURATION.TYPE.ALARM_SENDER_EMAIL_MK) { Data = settings.Data }));
 
             Ran(database, Stored(database, JOB.ACTION.EMAIL, "boss@example.com"), "Message sent to boss@example.com", TRACE.ACTION.SERVICE_EMAIL);
-            var mail = MimeKit.MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(Assert.Single(server.ReceivedEmail).Data)));
+            var mail = SenderTests.Mail(server);
             var attachment = (MimeKit.MimePart)mail.Attachments.Single();
             using var content = new MemoryStream();
             attachment.Content.DecodeTo(content);

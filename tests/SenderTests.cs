@@ -23,7 +23,7 @@ namespace Tests
             return database.Configuration(type);
         }
 
-        static MimeMessage Mail(SimpleSmtpServer server) =>
+        internal static MimeMessage Mail(SimpleSmtpServer server) =>
             MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(Assert.Single(server.ReceivedEmail).Data)));
 
         [Fact]
