@@ -37,15 +37,17 @@ namespace Tests
                 i => Assert.Single(database.Verify(i, true, true, DateTime.MinValue, DateTime.MaxValue)).What.StartsWith("No "),
             };
             for (int k = 1; k <= 2; k++) Assert.True(database.Insert(new ALARM_GROUP_USER { GId = k, UId = k }));
-            Sql("UPDATE ALARM_GROUP_USERS SET AGUAUID=9 WHERE AGUID=2");
+            Sql("UPDATE ALARM_GROUP_USERS SET AGUAUID=9 WHERE AGUID=2; UPDATE PROFILES SET PPMAX=PPMAX+1");
 
             foreach (Func<ITEM, bool> v in clean)
             {
                 Assert.True(v(new USER()));
                 Assert.False(v(new ALARM_GROUP_USER()));
+                Assert.False(v(new PROFILE()));
             }
-            database.Rehash(typeof(ALARM_GROUP_USER), new Progress(), VERSION.Last(), false, VERSION.VERSIONS.V_NONE);
-            foreach (Func<ITEM, bool> v in clean) Assert.True(v(new ALARM_GROUP_USER()));
+            foreach (Type t in new[] { typeof(ALARM_GROUP_USER), typeof(PROFILE) })
+                database.Rehash(t, new Progress(), VERSION.Last(), false, VERSION.VERSIONS.V_NONE);
+            foreach (Func<ITEM, bool> v in clean) Assert.True(v(new ALARM_GROUP_USER()) && v(new PROFILE()));
         }
 
         [Fact]
@@ -58,6 +60,8 @@ namespace Tests
             foreach (string older in new[] { "ALTER TABLE FRIDGES DROP FDELTAPRESSURE; ALTER TABLE ERRORS DROP EMODE; " +
                 "ALTER TABLE PROFILES DROP PPMAX, DROP PPMIN, DROP PPMAXHYST, DROP PPMINHYST; ALTER TABLE RECORDINGS DROP RRECEIVED;", "" })
             {
+                // The profile carries a V_1 hash, as in a V_1 database; the upgrade rehashes it.
+                database.Rehash(typeof(PROFILE), new Progress(), VERSION.VERSIONS.V_1, false, VERSION.VERSIONS.V_NONE);
                 Sql(older + "UPDATE VERSIONS SET VNAME='V_1'");
                 Assert.True(database.UpgradeDatabaseRequired());
                 Progress progress = new Progress();
@@ -79,7 +83,7 @@ namespace Tests
         public void RestoreBringsBackRowDeletedAfterBackup()
         {
             using DatabaseMySql database = DatabaseInstallTests.Install();
-            Assert.True(database.Insert(new BRANCH { Name = "North", Label = "N", Reference = "R" }));
+            Assert.True(database.Insert(new BRANCH { Name = "Città", Label = "N", Reference = "R" }));
             string folder = Directory.CreateTempSubdirectory().FullName;
             int reports = 0;
             string file = database.Backup(folder, (p, s) => reports++);
@@ -89,9 +93,10 @@ namespace Tests
             Sql("DELETE FROM BRANCHES");
             Assert.Empty(database.Items(typeof(BRANCH)));
             Assert.True(database.Restore(file, null));
-            BRANCH b = Assert.IsType<BRANCH>(Assert.Single(database.Items(typeof(BRANCH))));
-            Assert.Equal("North", b.Name);
-            Assert.True(b.IsValid(VERSION.Last()));
+            // Accented text survives the dump, and the instance keeps reading after the import.
+            for (int read = 0; read < 2; read++)
+                Assert.Equal("Città", Assert.IsType<BRANCH>(Assert.Single(database.Items(typeof(BRANCH)))).Name);
+            Assert.StartsWith("No ", Assert.Single(database.Verify(new BRANCH(), true, true, DateTime.MinValue, DateTime.MaxValue)).What);
             // A folder that cannot be made or a missing file is reported, not thrown.
             Assert.Equal(string.Empty, database.Backup(Path.Combine(file, "x"), null));
             Assert.False(database.Restore(Path.Combine(folder, "none.sql"), null));

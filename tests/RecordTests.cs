@@ -109,7 +109,8 @@ namespace Tests
             Assert.True(db.Insert(new BRANCH { Name = "North{1}" }));
             Assert.Equal("North{2}", db.DeletedName(new BRANCH { Name = "North" }));
             Assert.Equal(new string('x', 61) + "{1}", db.DeletedName(new USER { Login = new string('x', 70) }));
-            // A shift is looked up by its alarm user id (column ASAUID).
+            // A shift is looked up by its alarm user id (column ASAUID), also while a shift of that user exists.
+            Assert.True(db.Insert(new ALARM_SHIFT { AUId = 7, Name = "Day", Repeat = new SHIFT.REPEAT_DAY() }));
             Assert.Equal("7{1}", db.DeletedName(new ALARM_SHIFT { AUId = 7 }));
             Assert.Equal(string.Empty, db.DeletedName(new ALARM_MUSK()));
         }

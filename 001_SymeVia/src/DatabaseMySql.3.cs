@@ -412,9 +412,9 @@ namespace SymeVia
                             case ALARM_GROUP_USER alarm_group_user:
                                 // Alarm group users and alarm shifts are matched by id, not by a
                                 // name. The id's text form plus a suffix is compared against the
-                                // id column.
+                                // id column read as text.
                                 newName = alarm_group_user.GId.ToString();
-                                c.CommandText = "SELECT * FROM ALARM_GROUP_USERS WHERE AGUAGID=@NAME";
+                                c.CommandText = "SELECT * FROM ALARM_GROUP_USERS WHERE CAST(AGUAGID AS CHAR)=@NAME";
                                 break;
                             case ALARM_USER alarm_user:
                                 newName = alarm_user.Name.Trim();
@@ -422,7 +422,7 @@ namespace SymeVia
                                 break;
                             case ALARM_SHIFT alarm_shift:
                                 newName = alarm_shift.AUId.ToString();
-                                c.CommandText = "SELECT * FROM ALARM_SHIFTS WHERE ASAUID=@NAME";
+                                c.CommandText = "SELECT * FROM ALARM_SHIFTS WHERE CAST(ASAUID AS CHAR)=@NAME";
                                 break;
                             // ALARM_MUSK sets neither a name nor a query. With newName left empty,
                             // the check below returns an empty string at once.

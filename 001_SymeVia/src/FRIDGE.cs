@@ -6,8 +6,8 @@ using System.Text;
 namespace SymeVia
 {
     /// <summary>
-    /// A storage unit record. DeltaPressure was added later and only joins the fingerprint for
-    /// version V_2.
+    /// A storage unit record. DeltaPressure was added later and joins the fingerprint from
+    /// version V_2 on.
     /// </summary>
     public class FRIDGE : ITEM
     {
@@ -82,15 +82,14 @@ namespace SymeVia
         }
 
         /// <summary>
-        /// Any version other than V_2 falls back to V_1, including versions added in future, until
-        /// a case is added for them.
+        /// V_2 and every later version use the V_2 rule; older versions use V_1.
         /// </summary>
         protected override void Hashing(System.Security.Cryptography.SHA256 sha, VERSION.VERSIONS version)
         {
             switch (version)
             {
-                case VERSION.VERSIONS.V_2: HashingV2(sha); break;
-                default: HashingV1(sha); break;
+                case VERSION.VERSIONS.V_NONE: case VERSION.VERSIONS.V_0: case VERSION.VERSIONS.V_1: HashingV1(sha); break;
+                default: HashingV2(sha); break;
             }
         }
 

@@ -107,10 +107,12 @@ namespace SymeVia
     {
       switch (version)
       {
-        default:
+        case VERSION.VERSIONS.V_NONE:
+        case VERSION.VERSIONS.V_0:
+        case VERSION.VERSIONS.V_1:
           HashingV1(sha);
           break;
-        case VERSION.VERSIONS.V_2:
+        default:
           HashingV2(sha);
           break;
       }

@@ -3,7 +3,7 @@
 -- Keys are AUTO_INCREMENT (Insert binds 0), hashes start empty (Insert writes
 -- the hash in a second statement), dates keep microseconds (hashes use milliseconds).
 
-ALTER DATABASE TSLog21 CHARACTER SET latin1 COLLATE latin1_swedish_ci;
+ALTER DATABASE TSLog21 CHARACTER SET utf8mb4 COLLATE utf8mb4_general_ci;
 
 CREATE TABLE VERSIONS (
   VID INT NOT NULL AUTO_INCREMENT,
