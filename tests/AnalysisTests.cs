@@ -45,6 +45,7 @@ namespace Tests
             Fridge(db, b, p, "G", false);
             Fridge(db, b, p, "H", false, false, true, (20, N, N));  // no datalogger
             Fridge(db, b, p, "I", false, true, false, (20, N, N));  // no profile link: not checked
+            Fridge(db, b, p, "J", true, (N, 50, 0), (N, 60, 0));  // humidity only: no MKT, no alarm
 
             string Analyse(string name, out Analysis an)
             {
@@ -67,7 +68,8 @@ namespace Tests
             Assert.Equal("MKT Fuori Limite", Analyse("E", out Analysis e));
             Assert.Equal("Dati Insufficienti Per L'Analisi", Analyse("F", out _));
             Assert.Equal("Nessun Controllo Eseguito", Analyse("G", out _));
-            Assert.Equal(-273.15, new MKTC(83000).Calculate(new() { new RECORDING() }));
+            Assert.Equal("OK", Analyse("J", out x));
+            Assert.True(double.IsNaN(x.MKT));
 
             // Null ResourceManager: the built-in texts, with the value that broke the limit.
             List<Alarm> alarms = db.UpdateAlarm(null, from, DateTime.MinValue);
@@ -89,7 +91,7 @@ namespace Tests
             // No data since NoDataFrom: only G (no readings) after its start, every checked fridge after now.
             Assert.Equal(new[] { "G", "H" }, db.UpdateAlarm(null, from, DateTime.Now.AddSeconds(-90))
                 .Where(l => l.Type >= Alarm.TYPE.RECEIVER_NO_DATA && l.Type <= Alarm.TYPE.NODE_NO_DATA).Select(l => l.F.Name).Order());
-            Assert.Equal("ABCDEFG", string.Concat(db.UpdateAlarm(null, from, DateTime.Now)
+            Assert.Equal("ABCDEFGJ", string.Concat(db.UpdateAlarm(null, from, DateTime.Now)
                 .Where(l => l.Type == Alarm.TYPE.RECEIVER_NO_DATA && l.Text == "Nessun Dato Entro Il Tempo Previsto").Select(l => l.F.Name).Order()));
         }
     }

@@ -62,7 +62,7 @@ namespace Tests
             Assert.False(status.Add(new STATUS { Unique = u }));
             DateTime now = DateTime.Now;
             Assert.True(status.Update(u, now, 4.5));
-            Assert.True(status.Update(u, now.AddSeconds(1), STATUS.ALARM.ALARM_ABOVE));
+            Assert.True(status.Update(u, now, STATUS.ALARM.ALARM_ABOVE));  // the alarm of the same reading
             Assert.True(status.Update("N1", now, 3.3, -70));
             Assert.False(status.Update("N9_1_0", now, 1.0));
             STATUS s = Assert.Single(db.Status(now.AddMinutes(-1)));

@@ -40,6 +40,15 @@ namespace Tests
             Assert.True(PeriodCalendar.IsInsideStrips(At(15, 12), strips));
             Assert.False(PeriodCalendar.IsInsideStrips(At(15, 9), strips));
 
+            // Saved to a folder and loaded into a new calendar, the periods give the same strips.
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            Assert.True(calendar.Save(dir));
+            PeriodCalendar loaded = new PeriodCalendar();
+            Assert.True(loaded.Load(dir));
+            Assert.Equal(strips.Select(x => (x.From, x.To)), loaded.GetStrips(At(14, 0), At(21, 0), null).Select(x => (x.From, x.To)));
+            Assert.False(loaded.Load(Path.Combine(dir, "none")));
+            Directory.Delete(dir, true);
+
             DateTime now = DateTime.Now;
             Assert.False(new PeriodCalendar { Periods = { new DateTimePeriodDateTimeSpan(now.AddHours(-2), now.AddHours(-1)) } }.Inside());
             calendar.Add(new DateTimePeriodDateTimeSpan(now.AddHours(-1), now.AddHours(1)));
@@ -87,6 +96,8 @@ namespace Tests
             Assert.Equal(At(15, 8), Ranged(new SHIFT.REPEAT_DAY { Count = 2 }).Next(At(14, 7)));
             Assert.Equal(At(21, 8), Ranged(new SHIFT.REPEAT_WEEK()).Next(At(18, 9)));
             Assert.Null(Ranged(new SHIFT.REPEAT_WEEK { End = At(19, 0) }).Next(At(18, 9)));
+            var lastSunday = Ranged(new SHIFT.REPEAT_YEAR_DAY { Month = 10, Day = DayOfWeek.Sunday, Mode = SHIFT.REPEAT_YEAR_DAY.DAY_MODE.LAST });
+            Assert.Equal(new DateTime(2027, 10, 31, 8, 0, 0), lastSunday.Next(new DateTime(2027, 10, 1)));
         }
 
         [Fact]

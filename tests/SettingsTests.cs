@@ -60,6 +60,11 @@ namespace Tests
                 Assert.Equal(c.changes, (c.fresh == null ? c.set.Changes() : back.Changes(c.fresh)).Count);
                 Assert.Null(c.read(new CONFIGURATION(CONFIGURATION.TYPE.NONE) { Data = c.set.Data }));
             }
+            // A relay type added is "NOT INCLUDED -> INCLUDED", one removed the other way round.
+            var none = new CONFIGURATION_SETTINGS_ALARM_BRAINBOXES_ED038(WHEN);
+            Assert.Equal(new[] { "relay 2 ABOVE_MAXIMUM NOT INCLUDED ABOVE_MAXIMUM INCLUDED", "relay 3 NO_POWER NOT INCLUDED NO_POWER INCLUDED" },
+                relays.Changes(none).Select(x => $"{x.What} {x.OldValue} {x.NewValue}"));
+            Assert.Equal("ABOVE_MAXIMUM INCLUDED", none.Changes(relays)[0].OldValue);
         }
 
         [Fact]

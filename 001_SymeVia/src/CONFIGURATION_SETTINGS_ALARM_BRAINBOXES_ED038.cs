@@ -160,7 +160,7 @@ namespace SymeVia
                         foreach (ALARM_STATUS.ALARM_TYPE value in kvp.Value)
                         {
                             if (!relays[kvp.Key].Contains(value))
-                                lst.Add(new CHANGE("relay " + (kvp.Key + 1).ToString(), value.ToString() + " NOT INCLUDED", value.ToString() + " INCLUDED"));
+                                lst.Add(new CHANGE("relay " + (kvp.Key + 1).ToString(), value.ToString() + " INCLUDED", value.ToString() + " NOT INCLUDED"));
                         }
 
                 }
@@ -173,7 +173,7 @@ namespace SymeVia
                         foreach (ALARM_STATUS.ALARM_TYPE value in kvp.Value)
                         {
                             if (!fld.relays[kvp.Key].Contains(value))
-                                lst.Add(new CHANGE("relay " + (kvp.Key + 1).ToString(), value.ToString() + " INCLUDED", value.ToString() + " NOT INCLUDED"));
+                                lst.Add(new CHANGE("relay " + (kvp.Key + 1).ToString(), value.ToString() + " NOT INCLUDED", value.ToString() + " INCLUDED"));
                         }
                 }
             }

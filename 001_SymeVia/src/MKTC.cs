@@ -25,7 +25,7 @@ namespace SymeVia
             double N = 0;
 
             int parte;
-            double sum = 0, mkt = 0;
+            double sum = 0, mkt = double.NaN;
 
             try
             {
@@ -63,8 +63,8 @@ namespace SymeVia
             catch (System.Exception)
             {
             }
-            // With no valid temperatures mkt stays 0 and the result is -273.15, not NaN; any
-            // exception gives the same.
+            // With no valid temperatures mkt stays NaN and so does the result; any exception
+            // gives the same.
             return mkt - 273.15;
         }
     }

@@ -1478,8 +1478,7 @@ namespace SymeVia
                     if (cursor.DayOfWeek == day) count ++;
                     cursor = cursor.AddDays(1);
                 }
-                // Modes without a case here, including EVERY, accept every occurrence of the
-                // weekday.
+                // EVERY has no case here, so it accepts every occurrence of the weekday.
                 switch (mode)
                 {
                     case DAY_MODE.FIRST:
@@ -1497,6 +1496,10 @@ namespace SymeVia
                     case DAY_MODE.FIFTH:
                         if (count != 5) return false;
                         break;
+                    case DAY_MODE.LAST:
+                        // The last occurrence has no same weekday a week later in the month.
+                        if (when.AddDays(7).Month != when.Month) break;
+                        return false;
                 }
                 return true;
             }

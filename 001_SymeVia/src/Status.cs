@@ -154,8 +154,8 @@ namespace SymeVia
         }
 
         /// <summary>
-        /// An alarm change is applied only if it is newer than s.When, which value updates also
-        /// set. An alarm arriving with the same time as a reading is therefore ignored.
+        /// An alarm change is applied only if it is not older than s.When, which value updates also
+        /// set, so an alarm with the time of the current reading is applied.
         /// </summary>
         public bool Update(string unique, DateTime when, STATUS.ALARM alarm)
         {
@@ -164,7 +164,7 @@ namespace SymeVia
             {
                 Reset();
                 STATUS s = cache[unique];
-                if ((s.When < when) && (s.Alarm != alarm))
+                if ((s.When <= when) && (s.Alarm != alarm))
                 {
                     s.When = when;
                     s.Alarm = alarm;

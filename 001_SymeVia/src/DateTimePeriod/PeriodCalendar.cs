@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -630,10 +631,19 @@ namespace DateTimePeriod
                     return true;
             return false;
         }
+        /// <summary>
+        /// Save and Load keep the periods in this one file of the folder; the serializer is told
+        /// the three window kinds that Periods may hold.
+        /// </summary>
+        const string FILE_NAME = "PeriodCalendar.xml";
+        static readonly XmlSerializer serializer = new XmlSerializer(typeof(List<DateTimePeriod>),
+            new Type[] { typeof(DateTimePeriodWeekDay), typeof(DateTimePeriodTimeSpan), typeof(DateTimePeriodDateTimeSpan) });
         public bool Load(string Dir)
         {
             try
             {
+                using (FileStream file = File.OpenRead(Path.Combine(Dir, FILE_NAME)))
+                    Periods = (List<DateTimePeriod>)serializer.Deserialize(file);
             }
             catch (Exception e)
             {
@@ -646,6 +656,8 @@ namespace DateTimePeriod
         {
             try
             {
+                using (FileStream file = File.Create(Path.Combine(Dir, FILE_NAME)))
+                    serializer.Serialize(file, Periods);
             }
             catch (Exception e)
             {
