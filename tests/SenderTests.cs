@@ -43,10 +43,10 @@ namespace Tests
         }
 
         [Fact]
-        public void EmailDeliversHtmlOnPort25()
+        public void EmailDeliversHtmlOnItsConfiguredPort()
         {
-            using SimpleSmtpServer server = Configuration.Configure().WithAddress(IPAddress.Loopback).WithPort(25).Build();
-            var settings = new CONFIGURATION_SETTINGS_ALARM_EMAIL(DateTime.Now) { From = "tslog@example.com", Smtp = "127.0.0.1" };
+            using SimpleSmtpServer server = Configuration.Configure().WithAddress(IPAddress.Loopback).WithPort(20252).Build();
+            var settings = new CONFIGURATION_SETTINGS_ALARM_EMAIL(DateTime.Now) { From = "tslog@example.com", Smtp = "127.0.0.1", Port = 20252 };
             var sender = new ALARM_SENDER_EMAIL(null, Stored(CONFIGURATION.TYPE.ALARM_SENDER_EMAIL, settings));
 
             Assert.Equal("Message sent", sender.Send("alarm@example.com", "<b>too warm</b>"));
@@ -72,6 +72,7 @@ namespace Tests
                         reply = "UK;SK";
                         if (c.Request.QueryString["password"] != "pw") c.Response.StatusCode = 401;
                     }
+                    else if (c.Request.Url.AbsolutePath == "/status") reply = "{\"sms\":[{\"type\":\"GP\",\"quantity\":42}]}";
                     else posted = c.Request.Headers["user_key"] + c.Request.Headers["Session_key"] + new StreamReader(c.Request.InputStream).ReadToEnd();
                     using (c.Response) c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(reply));
                 }
@@ -82,6 +83,9 @@ namespace Tests
             Assert.Equal("OK", new ALARM_SENDER_SMS_SKEBBY(null, Stored(CONFIGURATION.TYPE.ALARM_SENDER_SMS_SKEBBY, settings)).Send("+39333", "too warm"));
             Assert.Contains("UKSK{\"message\":\"too warm\",\"message_type\":\"GP\",\"sender\":\"TSLog\"", posted);
             Assert.Contains("\"recipient\":[\"+39333\"]", posted);
+            // The credit is read from the configured gateway too.
+            ALARM_SENDER_SMS_SKEBBY.SmsCredit credit = Assert.Single(new ALARM_SENDER_SMS_SKEBBY(null, Stored(CONFIGURATION.TYPE.ALARM_SENDER_SMS_SKEBBY, settings)).Status().sms);
+            Assert.Equal(("GP", 42), (credit.type, credit.quantity));
 
             settings.Password = "bad";
             Assert.Equal("", new ALARM_SENDER_SMS_SKEBBY(null, Stored(CONFIGURATION.TYPE.ALARM_SENDER_SMS_SKEBBY, settings)).Send("+39333", "too warm"));

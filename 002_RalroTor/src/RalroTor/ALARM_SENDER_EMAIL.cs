@@ -164,8 +164,7 @@ namespace RalroTor
                 mm.Body = message;
                 mm.IsBodyHtml = true;
 
-                // The SmtpClient takes only a host, so it uses the default SMTP port.
-                SmtpClient client = new SmtpClient(settings.Smtp);
+                SmtpClient client = new SmtpClient(settings.Smtp, settings.Port);
 
                 client.DeliveryMethod = SmtpDeliveryMethod.Network;
 

@@ -274,7 +274,7 @@ namespace RalroTor
                         client.Headers.Add("user_key", auth[0]);
                         client.Headers.Add("Session_key", auth[1]);
 
-                        string result = client.DownloadString("https://api.skebby.it/API/v1.0/REST/status");
+                        string result = client.DownloadString(BASEURL + "status");
 
                         return JsonConvert.DeserializeObject<Credit>(result);
                     }
@@ -340,7 +340,7 @@ namespace RalroTor
                         client.Headers.Add("user_key", auth[0]);
                         client.Headers.Add("Session_key", auth[1]);
 
-                        string result = client.DownloadString("https://api.skebby.it/API/v1.0/REST/subaccounts");
+                        string result = client.DownloadString(BASEURL + "subaccounts");
                        
                         dynamic ret = JsonConvert.DeserializeObject(result);
 
