@@ -1498,8 +1498,8 @@ namespace SymeVia
                         break;
                     case DAY_MODE.LAST:
                         // The last occurrence has no same weekday a week later in the month.
-                        if (when.AddDays(7).Month != when.Month) break;
-                        return false;
+                        if (when.AddDays(7).Month == when.Month) return false;
+                        break;
                 }
                 return true;
             }
