@@ -84,6 +84,8 @@ namespace Tests
         {
             using DatabaseMySql database = DatabaseInstallTests.Install();
             Assert.True(database.Insert(new BRANCH { Name = "Città", Label = "N", Reference = "R" }));
+            Assert.True(database.Insert(new FRIDGE { Name = "F", Unit = "C" }));
+            Assert.Single(database.Items(typeof(FRIDGE)));
             string folder = Directory.CreateTempSubdirectory().FullName;
             int reports = 0;
             string file = database.Backup(folder, (p, s) => reports++);
@@ -95,7 +97,10 @@ namespace Tests
             Assert.True(database.Restore(file, null));
             // Accented text survives the dump, and the instance keeps reading after the import.
             for (int read = 0; read < 2; read++)
+            {
                 Assert.Equal("Città", Assert.IsType<BRANCH>(Assert.Single(database.Items(typeof(BRANCH)))).Name);
+                Assert.Equal("F", Assert.IsType<FRIDGE>(Assert.Single(database.Items(typeof(FRIDGE)))).Name);
+            }
             Assert.StartsWith("No ", Assert.Single(database.Verify(new BRANCH(), true, true, DateTime.MinValue, DateTime.MaxValue)).What);
             // A folder that cannot be made or a missing file is reported, not thrown.
             Assert.Equal(string.Empty, database.Backup(Path.Combine(file, "x"), null));

@@ -965,8 +965,9 @@ namespace SymeVia
                         mb.ImportProgressChanged += Mb_ImportProgressChanged;
                         mb.ImportFromFile(file);
                         // This close is skipped if ImportFromFile throws, so a connection opened
-                        // here stays open on failure.
-                        if (connectionState != System.Data.ConnectionState.Open) connection.Close();
+                        // here stays open on failure. A connection that was open before gets a new
+                        // session, as the import recreated the tables its statements were read from.
+                        if (connectionState != System.Data.ConnectionState.Open) connection.Close(); else Connect();
                     }
                 }
                 return true;
