@@ -54,9 +54,14 @@ namespace RalroTor
 
                 ed038.Connect();
 
-                ed038.Outputs[relay].Value = on ? 1 : 0;
-
-                ed038.Disconnect();
+                try
+                {
+                    ed038.Outputs[relay].Value = on ? 1 : 0;
+                }
+                finally
+                {
+                    ed038.Disconnect();
+                }
 
                 Log(Level.Info, "RELAY:ED-038 " + address + ">Setting relay: " + relay + " status: " + on.ToString());
 
@@ -213,11 +218,16 @@ namespace RalroTor
 
                 ed038.Connect();
 
-                ed038.Outputs[0].Value = 0;
-                ed038.Outputs[1].Value = 0;
-                ed038.Outputs[2].Value = 0;
-
-                ed038.Disconnect();
+                try
+                {
+                    ed038.Outputs[0].Value = 0;
+                    ed038.Outputs[1].Value = 0;
+                    ed038.Outputs[2].Value = 0;
+                }
+                finally
+                {
+                    ed038.Disconnect();
+                }
 
             }
             catch (Exception ex)

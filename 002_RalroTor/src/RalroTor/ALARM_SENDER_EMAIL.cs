@@ -156,7 +156,7 @@ namespace RalroTor
                 Log(Level.Info, "Sending email to:" + address);
                 Log(Level.Debug, " Subject:" + subject + " Text:" + message);
 
-                MailMessage mm = new MailMessage();
+                using MailMessage mm = new MailMessage();
                 mm.From = new MailAddress(settings.From);
                 mm.To.Add(new MailAddress(address));
 
@@ -164,7 +164,7 @@ namespace RalroTor
                 mm.Body = message;
                 mm.IsBodyHtml = true;
 
-                SmtpClient client = new SmtpClient(settings.Smtp, settings.Port);
+                using SmtpClient client = new SmtpClient(settings.Smtp, settings.Port);
 
                 client.DeliveryMethod = SmtpDeliveryMethod.Network;
 

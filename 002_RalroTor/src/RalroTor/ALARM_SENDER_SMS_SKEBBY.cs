@@ -284,7 +284,8 @@ namespace RalroTor
                         // response, such as DNS or a timeout, throws here and ends in the outer
                         // catch.
                         HttpStatusCode code = ((HttpWebResponse)e.Response).StatusCode;
-                        var resp = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                        using StreamReader reader = new StreamReader(e.Response.GetResponseStream());
+                        var resp = reader.ReadToEnd();
 
                         Log(Level.Fatal,"Error!, http code: " + code.ToString() + ", body message: ");
                         Log(Level.Fatal, resp);
@@ -351,7 +352,8 @@ namespace RalroTor
                     catch (WebException e)
                     {
                         HttpStatusCode code = ((HttpWebResponse)e.Response).StatusCode;
-                        var resp = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                        using StreamReader reader = new StreamReader(e.Response.GetResponseStream());
+                        var resp = reader.ReadToEnd();
 
                         Log(Level.Fatal, "Error!, http code: " + code.ToString() + ", body message: ");
                         Log(Level.Fatal, resp);
