@@ -16,7 +16,7 @@ namespace Tests
         }
 
         /// <summary>Plain SQL on the installed database, behind the code's back.</summary>
-        static void Sql(string sql)
+        internal static void Sql(string sql)
         {
             using MySqlConnection c = new MySqlConnection(Db.ConnectionString());
             c.Open();
@@ -37,24 +37,34 @@ namespace Tests
                 i => Assert.Single(database.Verify(i, true, true, DateTime.MinValue, DateTime.MaxValue)).What.StartsWith("No "),
             };
             for (int k = 1; k <= 2; k++) Assert.True(database.Insert(new ALARM_GROUP_USER { GId = k, UId = k }));
-            Sql("UPDATE ALARM_GROUP_USERS SET AGUAUID=9 WHERE AGUID=2; UPDATE PROFILES SET PPMAX=PPMAX+1");
+            Assert.True(database.Insert(new RECORDING { FId = 1, Received = DateTime.Now }));
+            Sql("UPDATE ALARM_GROUP_USERS SET AGUAUID=9 WHERE AGUID=2; UPDATE PROFILES SET PPMAX=PPMAX+1; " +
+                "UPDATE RECORDINGS SET RRECEIVED=RRECEIVED + INTERVAL 1 SECOND");
 
             foreach (Func<ITEM, bool> v in clean)
             {
                 Assert.True(v(new USER()));
                 Assert.False(v(new ALARM_GROUP_USER()));
                 Assert.False(v(new PROFILE()));
+                Assert.False(v(new RECORDING()));
             }
+            // Without dates every row is checked.
+            Assert.DoesNotContain("No ", Assert.Single(database.Verify(new RECORDING())).What);
             foreach (Type t in new[] { typeof(ALARM_GROUP_USER), typeof(PROFILE) })
                 database.Rehash(t, new Progress(), VERSION.Last(), false, VERSION.VERSIONS.V_NONE);
             foreach (Func<ITEM, bool> v in clean) Assert.True(v(new ALARM_GROUP_USER()) && v(new PROFILE()));
+
+            // A table that cannot be read gives no "No ... have been hacked" entry.
+            Sql("DROP TABLE LICENSES");
+            Assert.Empty(database.Verify(w, u, new LICENSE(), true, true, DateTime.MinValue, DateTime.MaxValue));
+            Assert.Empty(database.Verify(new LICENSE()));
         }
 
         [Fact]
         public void UpgradeBringsOlderDatabaseToLastVersion()
         {
             using DatabaseMySql database = DatabaseInstallTests.Install();
-            Assert.True(database.Insert(new RECORDING { FId = 1 }));
+            Assert.True(database.Insert(new RECORDING { FId = 1 }) && database.Insert(new ERROR { FId = 1 }));
             // First a V_1 database without the newer columns, then the current schema stamped V_1:
             // the scripts must bring the first up and leave the second as it is.
             foreach (string older in new[] { "ALTER TABLE FRIDGES DROP FDELTAPRESSURE; ALTER TABLE ERRORS DROP EMODE; " +
@@ -63,6 +73,10 @@ namespace Tests
                 // The profile carries a V_1 hash, as in a V_1 database; the upgrade rehashes it.
                 database.Rehash(typeof(PROFILE), new Progress(), VERSION.VERSIONS.V_1, false, VERSION.VERSIONS.V_NONE);
                 Sql(older + "UPDATE VERSIONS SET VNAME='V_1'");
+                // Rows of the older tables are read by a caller, and keep verifying.
+                using (DatabaseMySql reader = new DatabaseMySql(Db.ConnectionString()))
+                    foreach (Type t in new[] { typeof(RECORDING), typeof(ERROR) })
+                        Assert.True(reader.Connect() && Assert.Single(reader.Items(t)).IsValid(VERSION.VERSIONS.V_1), t.Name);
                 Assert.True(database.UpgradeDatabaseRequired());
                 Progress progress = new Progress();
                 Assert.True(database.UpgradeDatabase(progress));
@@ -77,6 +91,10 @@ namespace Tests
             Assert.True(fresh.Connect());
             foreach (string c in new[] { "FRIDGES.FDELTAPRESSURE", "ERRORS.EMODE", "PROFILES.PPMINHYST", "RECORDINGS.RRECEIVED" })
                 Assert.Equal(VALIDATION.VALID, fresh.Validate(c.Split('.')[0], c.Split('.')[1], 0));
+            // A failed script stops the upgrade at the version the database had.
+            Sql("DROP TABLE ERRORS; UPDATE VERSIONS SET VNAME='V_2'");
+            Assert.False(database.UpgradeDatabase(new Progress()));
+            Assert.True(database.UpgradeDatabaseRequired());
         }
 
         [Fact]

@@ -109,9 +109,12 @@ namespace Tests
             Assert.True(db.Insert(new BRANCH { Name = "North{1}" }));
             Assert.Equal("North{2}", db.DeletedName(new BRANCH { Name = "North" }));
             Assert.Equal(new string('x', 61) + "{1}", db.DeletedName(new USER { Login = new string('x', 70) }));
-            // A shift is looked up by its alarm user id (column ASAUID), also while a shift of that user exists.
+            // A shift is looked up by its alarm user id (column ASAUID), a group user by its group id,
+            // also while a row with that id exists.
             Assert.True(db.Insert(new ALARM_SHIFT { AUId = 7, Name = "Day", Repeat = new SHIFT.REPEAT_DAY() }));
             Assert.Equal("7{1}", db.DeletedName(new ALARM_SHIFT { AUId = 7 }));
+            Assert.True(db.Insert(new ALARM_GROUP_USER { GId = 3, UId = 4 }));
+            Assert.Equal("3{1}", db.DeletedName(new ALARM_GROUP_USER { GId = 3 }));
             Assert.Equal(string.Empty, db.DeletedName(new ALARM_MUSK()));
         }
 
@@ -219,6 +222,8 @@ namespace Tests
             Assert.True(Assert.Single(p).IsValid(VERSION.Last()));
             Assert.True(off.Permitted(p, "North", "F9"));
             Assert.False(off.Permitted(p, "South", "F1"));
+            // No permission gives no branch.
+            Assert.False(off.Permitted(new BindingList<PERMISSION>(), new BRANCH { Name = "North" }, new BindingList<FRIDGE> { new FRIDGE { Name = "F1" } }));
         }
 
         [Fact]

@@ -65,6 +65,10 @@ namespace Tests
             Assert.Equal(new[] { "relay 2 ABOVE_MAXIMUM NOT INCLUDED ABOVE_MAXIMUM INCLUDED", "relay 3 NO_POWER NOT INCLUDED NO_POWER INCLUDED" },
                 relays.Changes(none).Select(x => $"{x.What} {x.OldValue} {x.NewValue}"));
             Assert.Equal("ABOVE_MAXIMUM INCLUDED", none.Changes(relays)[0].OldValue);
+            // A null text is stored as an empty one, and the fields after it still read back.
+            var noUser = CONFIGURATION_SETTINGS_ALARM_EMAIL.C4D(new CONFIGURATION(CONFIGURATION.TYPE.ALARM_SENDER_EMAIL) {
+                Data = new CONFIGURATION_SETTINGS_ALARM_EMAIL(WHEN) { User = null, Password = "p", UseSSL = true }.Data });
+            Assert.Equal(("", "p", true), (noUser.User, noUser.Password, noUser.UseSSL));
         }
 
         [Fact]

@@ -45,7 +45,8 @@ namespace SymeVia
                 return;
             try
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(v);
+                // A null string is written as an empty one.
+                byte[] bytes = Encoding.UTF8.GetBytes(v ?? string.Empty);
                 // Lengths above 65534 are written as 65534 although all bytes are still appended,
                 // so such a value does not read back correctly.
                 ushort len = bytes.Length < 65535 ? (ushort)bytes.Length : (ushort)65534;

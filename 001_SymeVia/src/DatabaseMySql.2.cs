@@ -57,16 +57,21 @@ namespace SymeVia
                             connection.Open();
                             connection.ChangeDatabase(DATABASE_NAME);
                         }
-                        // The stamp is year, day, month, hour in that order, so 5 March 2024 at
-                        // 14:00 gives "2024050314". Two backups in the same hour and version write
-                        // to the same file name.
-                        string s = "TSLog21_" + vs + "_" + DateTime.Now.ToString("yyyyddMMHH") + ".sql";
+                        // The stamp is year, month, day, hour, minute and second in that order, so 5
+                        // March 2024 at 14:00:00 gives "20240305140000" and names sort by time.
+                        string s = "TSLog21_" + vs + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".sql";
                         fileName = System.IO.Path.Combine(folder, s);
 
                         mb.ExportProgressChanged += Mb_ExportProgressChanged;
-                        mb.ExportToFile(fileName);
-                        if (cs != ConnectionState.Open)
-                            connection.Close();
+                        try
+                        {
+                            mb.ExportToFile(fileName);
+                        }
+                        finally
+                        {
+                            if (cs != ConnectionState.Open)
+                                connection.Close();
+                        }
                     }
                 }
                 return fileName;
@@ -282,8 +287,8 @@ namespace SymeVia
                         Assembly assembly = Assembly.GetExecutingAssembly();
                         // The resource name must match the embedded script's namespace path,
                         // otherwise no stream is found and the install fails.
-                        System.IO.TextReader tr = new System.IO.StreamReader(assembly.GetManifestResourceStream("SymeVia.Library.Database.MySql.CreateDatabaseMySql.sql"));
-                        cmdText = tr.ReadToEnd();
+                        using (System.IO.TextReader tr = new System.IO.StreamReader(assembly.GetManifestResourceStream("SymeVia.Library.Database.MySql.CreateDatabaseMySql.sql")))
+                            cmdText = tr.ReadToEnd();
                         cmd = new MySqlCommand(cmdText, conn);
                         cmd.Prepare();
                         // The whole script is sent as a single command, so the connection must
@@ -393,10 +398,9 @@ namespace SymeVia
             StringBuilder.Append(":");
             StringBuilder.Append(DateTime.Second.ToString());
             StringBuilder.Append(".");
-            // MySQL's %f reads microseconds, so milliseconds are scaled by 1000: 123 ms becomes
-            // ".123000". The value is not zero-padded, so 5 ms gives ".5000", which %f reads as
-            // half a second.
-            StringBuilder.Append(DateTime.Millisecond * 1000);
+            // MySQL's %f reads microseconds, so milliseconds are scaled by 1000 and padded to six
+            // digits: 123 ms becomes ".123000" and 5 ms ".005000".
+            StringBuilder.Append((DateTime.Millisecond * 1000).ToString("D6"));
             StringBuilder.Append("\", \"%m-%d-%Y %H:%i:%s.%f\")");
 
             return StringBuilder.ToString();

@@ -461,9 +461,9 @@ namespace SymeVia
                     {
                         break;
                     }
-                    // The result of TablesUpdate is ignored, so a failed script does not stop
-                    // later steps, the rehash or recording the new version.
-                    TablesUpdate(dup, current, to);
+                    // A failed script stops the upgrade before later steps, the rehash and
+                    // recording the new version, so the database keeps its old version.
+                    if (!TablesUpdate(dup, current, to)) return false;
                     current.Name = to.Name;
                 }
                 

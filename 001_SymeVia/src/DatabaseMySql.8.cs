@@ -13,8 +13,9 @@ namespace SymeVia
         /// Checks every stored record of the same kind as i, in ascending id order. hash turns on
         /// the integrity check against VERSION.Last() and id turns on the gap check. from and to
         /// limit only the kinds that carry a timestamp; every other kind is checked in full. If
-        /// nothing is reported, the result holds one summary entry. workstation and user are copied
-        /// into every entry and must not be null.
+        /// nothing is reported, the result holds one summary entry; a failed connection or read
+        /// gives an empty list. workstation and user are copied into every entry and must not be
+        /// null.
         /// </summary>
         public override List<TRACE> Verify(WORKSTATION workstation, USER user, ITEM i, bool hash, bool id, DateTime from, DateTime to)
         {
@@ -23,7 +24,7 @@ namespace SymeVia
             List<TRACE> errors = new List<TRACE>();
 
             // Verification runs only when Check() finds a working connection. Otherwise no query
-            // is issued and only the summary entry is returned.
+            // is issued and the empty list is returned.
             if (Check())
             {
                 try
@@ -367,11 +368,14 @@ namespace SymeVia
                         }
                         catch (Exception e)
                         {
+                            // Nothing more was verified, so no summary entry is added.
                             Error(name, e);
+                            return errors;
                         }
                         finally
                         {
                             busy = false;
+                            query.Dispose();
                         }
                     }
                 }
@@ -380,6 +384,7 @@ namespace SymeVia
                     Error(name, e);
                 }
             }
+            else return errors;
 
             // The summary entry is added only when no problem was found. It names the kind, and
             // shows the range only when both bounds were given.
@@ -405,7 +410,7 @@ namespace SymeVia
                 });
             }
 
-            // The list is never empty unless the table had no rows.
+            // The list is never empty unless the table had no rows or could not be read.
             return errors;
         }
     }

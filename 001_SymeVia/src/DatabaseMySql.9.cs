@@ -11,14 +11,16 @@ namespace SymeVia
     {
         /// <summary>
         /// Reads every row of the table matching the runtime type of i, in ascending key order, and
-        /// reports rows whose stored hash no longer validates and gaps in the key sequence. The
-        /// returned list is never empty: when nothing is found a single summary trace is added.
+        /// reports rows whose stored hash no longer validates and gaps in the key sequence. When
+        /// nothing is found a single summary trace is added; an empty table, a failed connection
+        /// or a failed read gives an empty list. A default to means no upper bound.
         /// </summary>
         public override List<TRACE> Verify(ITEM i, bool hash = true, bool id = true, DateTime from = default(DateTime), DateTime to = default(DateTime))
         {
             // -1 means no row has been seen yet, so the first row read never counts as a gap.
             int previous = -1;
             List<TRACE> traces = new List<TRACE>();
+            if (to == default(DateTime)) to = DateTime.MaxValue;
             
             if (Check())
             {
@@ -172,8 +174,7 @@ namespace SymeVia
                                                 // Rows outside [from, to] are skipped but still
                                                 // advance previous, so a skipped row does not show
                                                 // up later as a gap. With the default from and to
-                                                // (both DateTime.MinValue) every dated row is out of
-                                                // range, so callers must pass a real window.
+                                                // every row is in range.
                                                 if (((WORKSTATION)i).When < from || ((WORKSTATION)i).When > to)
                                                 {
                                                     previous = i.Id;
@@ -304,11 +305,14 @@ namespace SymeVia
                         }
                         catch(Exception ex)
                         {
+                            // Nothing more was verified, so no summary trace is added.
                             Error(name, ex);
+                            return traces;
                         }
                         finally
                         {
                             busy = false;
+                            cmd.Dispose();
                         }
                     } // if (cmd != null)
 
@@ -318,9 +322,8 @@ namespace SymeVia
                     Error(name, ex);
                 }
             } // if (Check())
+            else return traces;
 
-            // An empty list also results when the connection check fails or the query throws, so
-            // "No … have been hacked" does not prove the table was read.
             if (traces.Count == 0)
             {
                 string msg;
@@ -464,6 +467,20 @@ namespace SymeVia
             {
                 try
                 {
+                    // This waits up to 15 seconds, polling every 500 ms, for another call to clear
+                    // busy, before the ping, which fails on a connection that is still reading.
+                    // After the timeout the caller goes ahead regardless.
+                    if (busy)
+                    {
+                        OnLog(new LogArgs(name + ":BUSY"));
+                        DateTime start = DateTime.Now;
+                        while ((DateTime.Now - start).TotalSeconds < 15)
+                        {
+                            if (!busy) {  break; }
+                            Thread.Sleep(500);
+                        }
+                        if (busy) OnLog(new LogArgs(name + ":STILL BUSY"));
+                    }
                     // A connection can report Open after the server has dropped it, so a ping is
                     // used to confirm the link is live.
                     if (!connection.Ping())
@@ -492,20 +509,6 @@ namespace SymeVia
                         }
                     }
 
-                    // This waits up to 15 seconds, polling every 500 ms, for another call to clear
-                    // busy. After the timeout it still returns true, so the caller goes ahead
-                    // regardless.
-                    if (busy)
-                    {
-                        OnLog(new LogArgs(name + ":BUSY"));
-                        DateTime start = DateTime.Now;
-                        while ((DateTime.Now - start).TotalSeconds < 15)
-                        {
-                            if (!busy) {  break; }
-                            Thread.Sleep(500);
-                        }
-                        if (busy) OnLog(new LogArgs(name + ":STILL BUSY"));
-                    }
                     return true;
                 }
                 catch (Exception ex)
@@ -613,9 +616,9 @@ namespace SymeVia
                 }
                 return l;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+               Error(name, ex);
                return l;
             }
             finally

@@ -78,7 +78,7 @@ namespace SymeVia
                 Correction = r.GetString(r.GetOrdinal("ECORRECTION")),
                 Closed = r.GetDateTime(r.GetOrdinal("ECLOSED")),
                 Note = r.GetString(r.GetOrdinal("ENOTE")),
-                Mode = ColumnExists(r, "EMODE") ? (MODE)(UInt16)r.GetInt32(r.GetOrdinal("EMODE")) : MODE.TEMPERATURE,
+                Mode = ColumnExists(r, "EMODE") ? (MODE)(UInt16)r.GetInt32(r.GetOrdinal("EMODE")) : MODE.NONE,
                 #region Propriety
                 Hash = r.GetString(r.GetOrdinal("EHASH")),
                 #endregion Propriety

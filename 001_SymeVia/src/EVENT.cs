@@ -71,6 +71,8 @@ namespace SymeVia
         W.Viewer = String.Empty;
       if (!r.IsDBNull(r.GetOrdinal("EVIEWEDON")))
         W.ViewedOn = r.GetDateTime(r.GetOrdinal("EVIEWEDON"));
+      else
+        W.ViewedOn = DateTime.MinValue;
       if (!r.IsDBNull(r.GetOrdinal("ECOMMENT")))
         W.Comment = r.GetString(r.GetOrdinal("ECOMMENT"));
       else

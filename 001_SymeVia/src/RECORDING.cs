@@ -87,8 +87,8 @@ namespace SymeVia
             }
 
             recording.Received = null;
-            // GetOrdinal normally throws when the column is absent rather than returning -1.
-            int idx = r.GetOrdinal("RRECEIVED");
+            // A table without the column (older schema) leaves Received null.
+            int idx = ColumnExists(r, "RRECEIVED") ? r.GetOrdinal("RRECEIVED") : -1;
             if (idx != -1 && !r.IsDBNull(idx))
             {
                 recording.Received = r.GetDateTime(idx);

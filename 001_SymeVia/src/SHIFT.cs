@@ -268,9 +268,9 @@ namespace SymeVia
             #endregion
             #region NEXT METHOD
             /// <summary>
-            /// Returns null when there are no time ranges, when Start is MaxValue, or when the
-            /// reference moment is already past End, or no day of the pattern comes before End. A
-            /// null 'when' means now.
+            /// Returns null when the rule is disabled, when there are no time ranges, when Start is
+            /// MaxValue, or when the reference moment is already past End, or no day of the pattern
+            /// comes before End. A null 'when' means now.
             /// </summary>
             public virtual DateTime? Next(DateTime? when)
             {
@@ -283,7 +283,8 @@ namespace SymeVia
                 {
                     active = when.Value;
                 }
-                if (TimeRanges == null ||
+                if (!enabled ||
+                    TimeRanges == null ||
                     TimeRanges.Count == 0 ||
                     Start == DateTime.MaxValue ||
                     active > End) return null;
@@ -1152,6 +1153,9 @@ namespace SymeVia
                             case DAY_MODE.FIFTH:
                                 rv.Append(" quint" + finalChar + dayOfWeek);
                                 break;
+                            case DAY_MODE.LAST:
+                                rv.Append(" ultim" + finalChar + dayOfWeek);
+                                break;
                         }
                         break;
                     default://DEFAULT ENGLISH
@@ -1186,6 +1190,9 @@ namespace SymeVia
                                 break;
                             case DAY_MODE.FIFTH:
                                 rv.AppendLine(" fifth " + day.ToString());
+                                break;
+                            case DAY_MODE.LAST:
+                                rv.AppendLine(" last " + day.ToString());
                                 break;
                         }
                         break;
@@ -1569,6 +1576,9 @@ namespace SymeVia
                         break;
                     case DAY_MODE.FIFTH:
                         rv.Append("fifth " + day.ToString());
+                        break;
+                    case DAY_MODE.LAST:
+                        rv.Append("last " + day.ToString());
                         break;
                 }
                 rv.Append(" of ");

@@ -68,18 +68,18 @@ namespace SymeVia
         }
 
         /// <summary>
-        /// Returns false only for a missing database or a key already cached. If the insert throws,
-        /// the status is not cached but true is still returned.
+        /// Returns false for a missing database, a key already cached or a failed insert; the status
+        /// is then not cached.
         /// </summary>
         public bool Add(STATUS status)
         {
             if (data == null || cache == null || cache.ContainsKey(status.Unique)) return false;
             try
             {
-                data.Insert(status);
+                if (!data.Insert(status)) return false;
                 cache.Add(status.Unique, status);
             }
-            catch (Exception) {  }
+            catch (Exception) { return false; }
             return true;
         }
         

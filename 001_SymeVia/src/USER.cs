@@ -261,7 +261,7 @@ namespace SymeVia
       sha1M.Initialize();
       sha1M.TransformBlock(SALTS.salts, 0, SALTS.salts.Length, null, 0);
       ue2 = new UnicodeEncoding();
-      bD = ue2.GetBytes(B + "*");
+      bD = ue2.GetBytes(B.Trim() + "*");
       sha1M.TransformBlock(bD, 0, bD.Length, null, 0);
       bD = ue2.GetBytes(Login.Trim());
       sha1M.TransformFinalBlock(bD, 0, bD.Length);
@@ -320,7 +320,7 @@ namespace SymeVia
       if (permissions == null)
         return false;
       if (permissions.Count == 0)
-        return true;
+        return false;
 
       sha1M = new SHA1CryptoServiceProvider();
       sha1M.Initialize();
