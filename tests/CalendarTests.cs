@@ -97,6 +97,7 @@ namespace Tests
             Assert.Equal(At(21, 8), Ranged(new SHIFT.REPEAT_WEEK()).Next(At(18, 9)));
             Assert.Null(Ranged(new SHIFT.REPEAT_WEEK { End = At(19, 0) }).Next(At(18, 9)));
             Assert.Null(Ranged(new SHIFT.REPEAT_WEEK { Enabled = false }).Next(At(18, 9)));
+            Assert.Null(Ranged(new SHIFT.REPEAT_DAY { Enabled = false }).Next(At(18, 9)));
             var lastSunday = Ranged(new SHIFT.REPEAT_YEAR_DAY { Month = 10, Day = DayOfWeek.Sunday, Mode = SHIFT.REPEAT_YEAR_DAY.DAY_MODE.LAST });
             Assert.Equal(new DateTime(2027, 10, 31, 8, 0, 0), lastSunday.Next(new DateTime(2027, 10, 1)));
         }

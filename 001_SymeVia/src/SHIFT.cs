@@ -475,7 +475,8 @@ namespace SymeVia
             #region NEXT METHOD
             /// <summary>
             /// Steps one day at a time to the first day of the pattern; the first time after the
-            /// reference moment and not before Start is returned. Count = 0 throws in inside().
+            /// reference moment and not before Start is returned, and null for a disabled rule.
+            /// Count = 0 throws in inside().
             /// </summary>
             public override DateTime? Next(DateTime? when)
             {
@@ -488,7 +489,8 @@ namespace SymeVia
                 {
                     active = when.Value;
                 }
-                if (TimeRanges == null ||
+                if (!Enabled ||
+                    TimeRanges == null ||
                     TimeRanges.Count == 0 ||
                     Start == DateTime.MaxValue ||
                     active > End) return null;
