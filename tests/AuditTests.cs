@@ -49,7 +49,7 @@ namespace Tests
             Assert.Equal(seen.Id, Assert.Single(db.Events(from, to, Database.EVENT_MODE.VIEWED)).Id);
             Assert.Equal(open.Id, Assert.Single(db.Events(from, to, Database.EVENT_MODE.NOT_VIEWED)).Id);
             Assert.Equal(seen.Id, db.LastEvent().Id);
-            // An event stored without a viewing time reads none, the same on every read.
+            // An event stored without a viewing time reads none (MinValue), not the time of the read.
             IntegrityTests.Sql("UPDATE EVENTS SET EVIEWEDON=NULL WHERE EID=" + open.Id);
             Assert.Equal(DateTime.MinValue, Assert.Single(db.Events(from, to, Database.EVENT_MODE.NOT_VIEWED)).ViewedOn);
         }
