@@ -244,8 +244,7 @@ namespace SymeVia
             if (F.Temperature)
             {
                 //calcular MKT
-                MKTC MKTObject = new MKTC(LP.ActivationEnergy * 1000);
-                MKT = MKTObject.Calculate(Points);
+                MKT = new MKTC(LP.ActivationEnergy * 1000).Calculate(Points);
                 if (!double.IsNaN(MKT))
                     if (MKT > LP.Max || MKT < LP.Min)
                     {

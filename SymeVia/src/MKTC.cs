@@ -19,18 +19,18 @@ namespace SymeVia
 
         public double Calculate(BindingList<RECORDING> data)
         {
-            double[] pP = new double[13];
+            double[] buckets = new double[13];
             // Holds ΔH/R, not R itself. Example: 83144 J/mol gives 10000 K.
-            double R = DH / 8.3144;  // R: Universal Gas Constant     
+            double DHOverR = DH / 8.3144;  // 8.3144: Universal Gas Constant R
             double N = 0;
 
-            int parte;
+            int bucket;
             double sum = 0, mkt = double.NaN;
 
             try
             {
-                for (int i = 0; i < pP.Length; i++)
-                    pP[i] = 0;
+                for (int i = 0; i < buckets.Length; i++)
+                    buckets[i] = 0;
 
                 foreach (RECORDING r in data)
                 {
@@ -39,26 +39,26 @@ namespace SymeVia
                     // Buckets split by 10 °C: below -40 goes to 0, above 80 to 12, otherwise 4 +
                     // round(t/10), e.g. 23 °C -> 6. Only the total of the buckets is used.
                     if (r.Temperature < -40)
-                        parte = 0;
+                        bucket = 0;
                     else
                     {
                         if (r.Temperature > 80)
-                            parte = 12;
+                            bucket = 12;
                         else
-                            parte = 4 + (int)System.Math.Round(r.Temperature / 10);
+                            bucket = 4 + (int)System.Math.Round(r.Temperature / 10);
                     }
                     // Arrhenius term exp(-ΔH/(R·T)) with T in kelvin.
-                    pP[parte] += System.Math.Exp(-R / (r.Temperature + 273.15));
+                    buckets[bucket] += System.Math.Exp(-DHOverR / (r.Temperature + 273.15));
                     N++;
                 }
 
                 sum = 0;
-                foreach (double d in pP)
+                foreach (double d in buckets)
                     sum += d;
 
                 // The average of the exponential values sum, calculates Mean Kinetic Temperature using Arrhenius equation.
                 if (N > 0)
-                    mkt = (R / (-System.Math.Log(sum / N)));
+                    mkt = (DHOverR / (-System.Math.Log(sum / N)));
             }
             catch (System.Exception)
             {

@@ -243,7 +243,7 @@ namespace SymeVia
                 // 864000000000 is the number of ticks in one day: 10,000,000 ticks per second
                 // times 86,400 seconds. Taking a tick count modulo this value leaves only the time
                 // of day.
-                long day = 864000000000;
+                long day = TimeSpan.TicksPerDay;
                 // Only the time of day of 'when' is compared, so the date part stored in each
                 // TIME_RANGE does not matter. For example, 14:30 on any date gives mod = 14.5 h ×
                 // 36,000,000,000 ticks = 522,000,000,000.
@@ -451,13 +451,13 @@ namespace SymeVia
             #region INSIDE METHODS
             private bool inside(DateTime when)
             {
-                DateTime first = new DateTime(when.Year, when.Month, when.Day, 0, 0, 0, 0);
-                DateTime last = new DateTime(Start.Year, Start.Month, Start.Day, 0, 0, 0, 0);
+                DateTime whenDate = new DateTime(when.Year, when.Month, when.Day, 0, 0, 0, 0);
+                DateTime startDate = new DateTime(Start.Year, Start.Month, Start.Day, 0, 0, 0, 0);
                 // Whole days between 'when' and Start must be a multiple of Count. Math.Abs makes
                 // days before Start follow the same pattern, although the base date window still
                 // rejects them. Example: Start on Monday the 1st with Count = 3 matches the 4th,
                 // 7th, 10th, and so on.
-                if ((uint)Math.Abs((first - last).TotalDays) % Count != 0) return false;
+                if ((uint)Math.Abs((whenDate - startDate).TotalDays) % Count != 0) return false;
                 return true;
             }
             public override bool InsideDay(DateTime when)
@@ -598,12 +598,12 @@ namespace SymeVia
             #region INSIDE METHODS
             private bool inside(DateTime when)
             {
-                DateTime first = new DateTime(when.Year, when.Month, when.Day, 0, 0, 0, 0);
-                DateTime last = new DateTime(Start.Year, Start.Month, Start.Day, 0, 0, 0, 0);
+                DateTime whenDate = new DateTime(when.Year, when.Month, when.Day, 0, 0, 0, 0);
+                DateTime startDate = new DateTime(Start.Year, Start.Month, Start.Day, 0, 0, 0, 0);
                 // Whole days since Start are divided by 7 and truncated, so weeks are counted from
                 // Start's weekday, not from Monday. Example: 10 days after Start is week 1, so
                 // with Count = 2 it is rejected.
-                if ((uint)((first - last).TotalDays / 7) % Count != 0) return false;
+                if ((uint)((whenDate - startDate).TotalDays / 7) % Count != 0) return false;
                 // A weekday missing from the dictionary counts as disabled.
                 if (!(days.ContainsKey(when.DayOfWeek)) ||
                     days[when.DayOfWeek] == false) return false;

@@ -183,9 +183,9 @@ namespace DateTimePeriod
         {
             if (other.Day != Day)
                 return Day.CompareTo(other.Day);
-            int newhms = From.Hour * 3600 + From.Minute * 60 + From.Second;
-            int oldhms = other.From.Hour * 3600 + other.From.Minute * 60 + other.From.Second;
-            return newhms.CompareTo(oldhms);
+            int thisHms = From.Hour * 3600 + From.Minute * 60 + From.Second;
+            int otherHms = other.From.Hour * 3600 + other.From.Minute * 60 + other.From.Second;
+            return thisHms.CompareTo(otherHms);
         }
     }
 
@@ -330,9 +330,9 @@ namespace DateTimePeriod
         }
         public int CompareTo(DateTimePeriodTimeSpan other)
         {
-            int newhms = From.Hour * 3600 + From.Minute * 60 + From.Second;
-            int oldhms = other.From.Hour * 3600 + other.From.Minute * 60 + other.From.Second;
-            return newhms.CompareTo(oldhms);
+            int thisHms = From.Hour * 3600 + From.Minute * 60 + From.Second;
+            int otherHms = other.From.Hour * 3600 + other.From.Minute * 60 + other.From.Second;
+            return thisHms.CompareTo(otherHms);
         }
     }
 
