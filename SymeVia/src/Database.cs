@@ -404,17 +404,17 @@ namespace SymeVia
                             // in the analysed points that is newer than NoDataFrom turns it off
                             // again, so RECEIVER_NO_DATA is raised only when every point is at or
                             // before that moment, including when there are no points at all.
-                            bool ndf = NoDataFrom != DateTime.MinValue;
+                            bool noData = NoDataFrom != DateTime.MinValue;
                             foreach (RECORDING r in a.Points)
                                 if (r.When > NoDataFrom)
                                 {
-                                    ndf = false;
+                                    noData = false;
                                     break;
                                 }
                             // A no-data alarm replaces all sensor checks for this fridge.
                             // Pressure, temperature and humidity limits are not evaluated in the
                             // same pass.
-                            if (ndf)
+                            if (noData)
                             {
                                 Alarm  alarm = new Alarm( locRM);
                                 alarm.B = b;
@@ -458,7 +458,7 @@ namespace SymeVia
                                             alarm.F = f;
                                             alarm.Type = Alarm.TYPE.SENSOR_P_BELOW_MIN;
                                             alarm.When = a.PMin.When;
-                                            alarm.Text = alarm.ToString() + " " +  UNIT.DELTA_PRESSURE.GetValue( (double)a.PMin.DeltaPressure ) + UNIT.DELTA_PRESSURE.Unit;
+                                            alarm.Text = alarm.ToString() + " " +  UNIT.DELTA_PRESSURE.GetValue( a.PMin.DeltaPressure ) + UNIT.DELTA_PRESSURE.Unit;
                                             alarms.Add( alarm);
                                         }
                                         else
@@ -471,7 +471,7 @@ namespace SymeVia
                                                 alarm.F = f;
                                                 alarm.Type = Alarm.TYPE.SENSOR_P_ABOVE_MAX;
                                                 alarm.When = a.PMax.When;
-                                                alarm.Text = alarm.ToString() + " " + UNIT.DELTA_PRESSURE.GetValue((double)a.PMax.DeltaPressure) + UNIT.DELTA_PRESSURE.Unit;
+                                                alarm.Text = alarm.ToString() + " " + UNIT.DELTA_PRESSURE.GetValue(a.PMax.DeltaPressure) + UNIT.DELTA_PRESSURE.Unit;
                                                 alarms.Add(alarm);
                                             }
                                         }
@@ -505,7 +505,7 @@ namespace SymeVia
                                             alarm.F = f;
                                             alarm.Type = Alarm.TYPE.SENSOR_T_ABOVE_MAX;
                                             alarm.When = a.Max.When;
-                                            alarm.Text = alarm.ToString() + " " + UNIT.TEMPERATURE.GetValue((double)a.Max.Temperature) + UNIT.TEMPERATURE.Unit;
+                                            alarm.Text = alarm.ToString() + " " + UNIT.TEMPERATURE.GetValue(a.Max.Temperature) + UNIT.TEMPERATURE.Unit;
                                             alarms.Add(alarm);
                                         }
                                         else
@@ -518,7 +518,7 @@ namespace SymeVia
                                                 alarm.F = f;
                                                 alarm.Type = Alarm.TYPE.SENSOR_T_BELOW_MIN;
                                                 alarm.When = a.Min.When;
-                                                alarm.Text = alarm.ToString() + " " + UNIT.TEMPERATURE.GetValue((double)a.Min.Temperature) + UNIT.TEMPERATURE.Unit;
+                                                alarm.Text = alarm.ToString() + " " + UNIT.TEMPERATURE.GetValue(a.Min.Temperature) + UNIT.TEMPERATURE.Unit;
                                                 alarms.Add(alarm);
                                             }
                                             else
@@ -536,7 +536,7 @@ namespace SymeVia
                                                     alarm.F = f;
                                                     alarm.Type = Alarm.TYPE.OUTMKT;
                                                     alarm.When = From;
-                                                    alarm.Text = alarm.ToString() + " " + UNIT.TEMPERATURE.GetValue((double)a.MKT) + UNIT.TEMPERATURE.Unit;
+                                                    alarm.Text = alarm.ToString() + " " + UNIT.TEMPERATURE.GetValue(a.MKT) + UNIT.TEMPERATURE.Unit;
                                                     alarms.Add(alarm);
                                                 }
                                             }
@@ -569,7 +569,7 @@ namespace SymeVia
                                             alarm.F = f;
                                             alarm.Type = Alarm.TYPE.SENSOR_H_BELOW_MIN;
                                             alarm.When = a.HMin.When;
-                                            alarm.Text = alarm.ToString() + " " + UNIT.HUMIDITY.GetValue( (double)a.HMin.Humidity ) + UNIT.HUMIDITY.Unit;
+                                            alarm.Text = alarm.ToString() + " " + UNIT.HUMIDITY.GetValue( a.HMin.Humidity ) + UNIT.HUMIDITY.Unit;
                                             alarms.Add(alarm);
                                         }
                                         else
@@ -582,7 +582,7 @@ namespace SymeVia
                                                 alarm.F = f;
                                                 alarm.Type = Alarm.TYPE.SENSOR_H_ABOVE_MAX;
                                                 alarm.When = a.HMax.When;
-                                                alarm.Text = alarm.ToString() + " " + UNIT.HUMIDITY.GetValue((double) a.HMax.Humidity) + UNIT.HUMIDITY.Unit;
+                                                alarm.Text = alarm.ToString() + " " + UNIT.HUMIDITY.GetValue(a.HMax.Humidity) + UNIT.HUMIDITY.Unit;
                                                 alarms.Add(alarm);
                                             }
                                         }
@@ -685,8 +685,7 @@ namespace SymeVia
             {
                 // Only masks that match this alarm's status type and the given source, id and
                 // channel are considered.
-                BindingList<ALARM_MUSK> am = AlarmMusks(alarm.Status.Type, source, sourceId, sourceChannel);
-                foreach (ALARM_MUSK m in am)
+                foreach (ALARM_MUSK m in AlarmMusks(alarm.Status.Type, source, sourceId, sourceChannel))
                 {
                     switch (m.Destination)
                     {
@@ -717,8 +716,7 @@ namespace SymeVia
                                 // Group members are looked up again by id so that their current
                                 // Deleted and Enabled flags are used, not the copies in the group
                                 // list.
-                                BindingList<ALARM_USER> bindingList = AlarmGroupUsers(m.DestinationId);
-                                foreach (ALARM_USER au in bindingList)
+                                foreach (ALARM_USER au in AlarmGroupUsers(m.DestinationId))
                                 {
                                     ALARM_USER u = AlarmUser(au.Id);
                                     if (u != null && u.Deleted == false && u.Enabled == true)

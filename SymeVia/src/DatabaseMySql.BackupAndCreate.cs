@@ -59,8 +59,7 @@ namespace SymeVia
                         }
                         // The stamp is year, month, day, hour, minute and second in that order, so 5
                         // March 2024 at 14:00:00 gives "20240305140000" and names sort by time.
-                        string s = "TSLog21_" + vs + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".sql";
-                        fileName = System.IO.Path.Combine(folder, s);
+                        fileName = System.IO.Path.Combine(folder, "TSLog21_" + vs + "_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".sql");
 
                         mb.ExportProgressChanged += Mb_ExportProgressChanged;
                         try
@@ -131,12 +130,12 @@ namespace SymeVia
                             return null;
                         }
 
-                        JOB? ds = null;
+                        JOB? job = null;
                         try
                         {
                             // A row that cannot be mapped is reported and gives null, while the
                             // reader is still closed normally.
-                            ds = JOB.Get(rd);
+                            job = JOB.Get(rd);
                         }
                         catch (Exception e2)
                         {
@@ -144,7 +143,7 @@ namespace SymeVia
                         }
 
                         rd.Close();
-                        return ds;
+                        return job;
                     }
 
                 }
@@ -195,10 +194,10 @@ namespace SymeVia
                             return null;
                         }
 
-                        BRANCH? ds = null;
+                        BRANCH? branch = null;
                         try
                         {
-                            ds = BRANCH.Get(rd);
+                            branch = BRANCH.Get(rd);
                         }
                         catch (Exception e2)
                         {
@@ -206,7 +205,7 @@ namespace SymeVia
                         }
 
                         rd.Close();
-                        return ds;
+                        return branch;
                     }
 
                 }
@@ -368,42 +367,42 @@ namespace SymeVia
         /// <summary>
         /// Mysql DateTime to string with the format the BD can undertand
         /// </summary>
-        /// <param name="DateTime">DateTime to convert</param>
+        /// <param name="dateTime">DateTime to convert</param>
         /// <returns>String in the mysql format</returns>
-        private string DateTimeToField(DateTime DateTime)
+        private string DateTimeToField(DateTime dateTime)
         {
             // Inputs are clamped to this window before formatting; anything earlier becomes the
             // lower bound and anything later becomes the upper bound.
-            DateTime dt1 = new DateTime(1970, 1, 1, 0, 0, 2);
-            DateTime dt0 = new DateTime(2038, 1, 19, 3, 14, 6);
+            DateTime lowerBound = new DateTime(1970, 1, 1, 0, 0, 2);
+            DateTime upperBound = new DateTime(2038, 1, 19, 3, 14, 6);
 
-            if (DateTime < dt1)
-                DateTime = dt1;
-            if (DateTime > dt0)
-                DateTime = dt0;
+            if (dateTime < lowerBound)
+                dateTime = lowerBound;
+            if (dateTime > upperBound)
+                dateTime = upperBound;
 
             // The result is a SQL expression, not a quoted literal, so callers must splice it into
             // command text as-is. Fields are not zero-padded, which the %m and %d specifiers
             // accept.
-            StringBuilder StringBuilder = new StringBuilder("STR_TO_DATE(\"");
-            StringBuilder.Append(DateTime.Month.ToString());
-            StringBuilder.Append("-");
-            StringBuilder.Append(DateTime.Day.ToString());
-            StringBuilder.Append("-");
-            StringBuilder.Append(DateTime.Year.ToString());
-            StringBuilder.Append(" ");
-            StringBuilder.Append(DateTime.Hour.ToString());
-            StringBuilder.Append(":");
-            StringBuilder.Append(DateTime.Minute.ToString());
-            StringBuilder.Append(":");
-            StringBuilder.Append(DateTime.Second.ToString());
-            StringBuilder.Append(".");
+            StringBuilder sb = new StringBuilder("STR_TO_DATE(\"");
+            sb.Append(dateTime.Month.ToString());
+            sb.Append("-");
+            sb.Append(dateTime.Day.ToString());
+            sb.Append("-");
+            sb.Append(dateTime.Year.ToString());
+            sb.Append(" ");
+            sb.Append(dateTime.Hour.ToString());
+            sb.Append(":");
+            sb.Append(dateTime.Minute.ToString());
+            sb.Append(":");
+            sb.Append(dateTime.Second.ToString());
+            sb.Append(".");
             // MySQL's %f reads microseconds, so milliseconds are scaled by 1000 and padded to six
             // digits: 123 ms becomes ".123000" and 5 ms ".005000".
-            StringBuilder.Append((DateTime.Millisecond * 1000).ToString("D6"));
-            StringBuilder.Append("\", \"%m-%d-%Y %H:%i:%s.%f\")");
+            sb.Append((dateTime.Millisecond * 1000).ToString("D6"));
+            sb.Append("\", \"%m-%d-%Y %H:%i:%s.%f\")");
 
-            return StringBuilder.ToString();
+            return sb.ToString();
         }
 
         #endregion MySQL

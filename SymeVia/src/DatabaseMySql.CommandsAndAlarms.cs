@@ -69,27 +69,27 @@ namespace SymeVia
                 // Builds one OR term per status, numbered from 1. For two statuses the text
                 // becomes "SELECT * FROM COMMANDS WHERE CSTATUS=@STATUS1 OR CSTATUS=@STATUS2 ORDER
                 // BY CWHEN".
-                string cs = "SELECT * FROM COMMANDS WHERE ";
-                string cl = string.Empty;
+                string sql = "SELECT * FROM COMMANDS WHERE ";
+                string conditions = string.Empty;
                 int n = 1;
-                foreach (COMMAND.STATUS cc in s)
+                foreach (COMMAND.STATUS status in s)
                 {
-                    if (n > 1) cl += " OR ";
-                    cl += "CSTATUS=@STATUS" + n.ToString();
+                    if (n > 1) conditions += " OR ";
+                    conditions += "CSTATUS=@STATUS" + n.ToString();
                     n++;
                 }
-                cs += cl + " ORDER BY CWHEN";
+                sql += conditions + " ORDER BY CWHEN";
                 using (MySqlCommand command = new MySqlCommand())
                 {
                     command.Connection = connection;
-                    command.CommandText = cs;
+                    command.CommandText = sql;
                     // Numbering restarts at 1 so each parameter name matches the placeholder built
                     // in the same position of the loop above.
                     n = 1;
-                    foreach (COMMAND.STATUS cc in s)
+                    foreach (COMMAND.STATUS status in s)
                     {
-                        if (!command.Parameters.Contains("@STATUS" + n.ToString())) command.Parameters.AddWithValue("@STATUS" + n.ToString(), (int)cc);
-                        else command.Parameters["@STATUS" + n.ToString()].Value = (int)cc;
+                        if (!command.Parameters.Contains("@STATUS" + n.ToString())) command.Parameters.AddWithValue("@STATUS" + n.ToString(), (int)status);
+                        else command.Parameters["@STATUS" + n.ToString()].Value = (int)status;
                         n++;
                     }
                     command.Prepare();
@@ -130,31 +130,31 @@ namespace SymeVia
                 // Parentheses are needed because AND binds tighter than OR; without them a row
                 // with any listed status would match regardless of destination. An empty status
                 // array adds no filter, so every command for the destination is returned.
-                string cs = s.Length != 0 ? " AND (" : string.Empty;
+                string filter = s.Length != 0 ? " AND (" : string.Empty;
                 int n = 1;
-                foreach (COMMAND.STATUS st in s)
+                foreach (COMMAND.STATUS status in s)
                 {
-                    if (n > 1) cs += " OR ";
-                    cs += "CSTATUS=@STATUS" + n.ToString();
+                    if (n > 1) filter += " OR ";
+                    filter += "CSTATUS=@STATUS" + n.ToString();
                     n++;
                 }
-                cs += s.Length != 0 ? ")" : string.Empty;
+                filter += s.Length != 0 ? ")" : string.Empty;
                 // With two statuses this reads "... WHERE CDESTINATION=@DESTINATION AND
                 // (CSTATUS=@STATUS1 OR CSTATUS=@STATUS2) ORDER BY CWHEN DESC".
-                string cc = "SELECT * FROM COMMANDS WHERE CDESTINATION=@DESTINATION" + cs + " ORDER BY CWHEN DESC";
+                string sql = "SELECT * FROM COMMANDS WHERE CDESTINATION=@DESTINATION" + filter + " ORDER BY CWHEN DESC";
                 using (MySqlCommand command = new MySqlCommand())
                 {
                     command.Connection = connection;
-                    command.CommandText = cc;
+                    command.CommandText = sql;
                     if (!command.Parameters.Contains("@DESTINATION")) command.Parameters.AddWithValue("@DESTINATION", uid);
                     else command.Parameters["@DESTINATION"].Value = uid;
                     // Parameter numbering must restart at 1 and walk the array in the same order
                     // as the text above, so @STATUSn gets the nth status.
                     n = 1;
-                    foreach (COMMAND.STATUS ss in s)
+                    foreach (COMMAND.STATUS status in s)
                     {
-                        if (!command.Parameters.Contains("@STATUS" + n.ToString())) command.Parameters.AddWithValue("@STATUS" + n.ToString(), (int)ss);
-                        else command.Parameters["@STATUS" + n.ToString()].Value = (int)ss;
+                        if (!command.Parameters.Contains("@STATUS" + n.ToString())) command.Parameters.AddWithValue("@STATUS" + n.ToString(), (int)status);
+                        else command.Parameters["@STATUS" + n.ToString()].Value = (int)status;
                         n++;
                     }
                     command.Prepare();
@@ -427,7 +427,7 @@ namespace SymeVia
         {
             // The group ids are read first, in their own command, so that reader is finished
             // before this query is run on the same connection.
-            BindingList<int> l = AlarmGroupsIdUser(id);
+            BindingList<int> groupIds = AlarmGroupsIdUser(id);
             BindingList<ALARM_MUSK> res = new BindingList<ALARM_MUSK>();
             if (!Check()) return res;
             try
@@ -439,14 +439,14 @@ namespace SymeVia
                     // One OR term per group id. For groups 4 and 7 the text becomes "... WHERE
                     // (AMDESTINATION=@USER AND AMDESTINATIONID=@AUID) OR (AMDESTINATION=@GROUP AND
                     // AMDESTINATIONID=@AGID1) OR (...@AGID2)". With no groups only the user's own masks are matched.
-                    StringBuilder s = new StringBuilder("SELECT * FROM ALARM_MUSKS WHERE (AMDESTINATION=@USER AND AMDESTINATIONID=@AUID)");
+                    StringBuilder sb = new StringBuilder("SELECT * FROM ALARM_MUSKS WHERE (AMDESTINATION=@USER AND AMDESTINATIONID=@AUID)");
                     int n = 1;
-                    foreach (int i in l)
+                    foreach (int groupId in groupIds)
                     {
-                        s.Append(" OR (AMDESTINATION=@GROUP AND AMDESTINATIONID=@AGID" + n.ToString() + ")");
+                        sb.Append(" OR (AMDESTINATION=@GROUP AND AMDESTINATIONID=@AGID" + n.ToString() + ")");
                         n++;
                     }
-                    command.CommandText = s.ToString();
+                    command.CommandText = sb.ToString();
                     if (!command.Parameters.Contains("@AUID")) command.Parameters.AddWithValue("@AUID", id);
                     else command.Parameters["@AUID"].Value = id;
                     command.Parameters.AddWithValue("@USER", (int)ALARM_MUSK.DESTINATION.USER);
@@ -454,10 +454,10 @@ namespace SymeVia
                     // Numbering restarts at 1 so @AGIDn lines up with the nth group id in the same
                     // list used to build the text.
                     n = 1;
-                    foreach (int i in l)
+                    foreach (int groupId in groupIds)
                     {
-                        if (!command.Parameters.Contains("@AGID" + n.ToString())) command.Parameters.AddWithValue("@AGID" + n.ToString(), i);
-                        else command.Parameters["@AGID" + n.ToString()].Value = i;
+                        if (!command.Parameters.Contains("@AGID" + n.ToString())) command.Parameters.AddWithValue("@AGID" + n.ToString(), groupId);
+                        else command.Parameters["@AGID" + n.ToString()].Value = groupId;
                         n++;
                     }
                     command.Prepare();
@@ -748,9 +748,9 @@ namespace SymeVia
             {
                 // The time condition and its parameter are added together; both depend on the same
                 // MaxValue test, so the text and the parameter set always agree.
-                string cs = !when.Equals(DateTime.MaxValue) ? " AND ASFROM<=@WHEN AND ASTO>=@WHEN" : string.Empty;
+                string timeFilter = !when.Equals(DateTime.MaxValue) ? " AND ASFROM<=@WHEN AND ASTO>=@WHEN" : string.Empty;
                 busy = true;
-                using (MySqlCommand command = new MySqlCommand("SELECT * FROM ALARM_SHIFTS WHERE ASAUID=@AUID" + cs + " ORDER BY ASFROM", connection))
+                using (MySqlCommand command = new MySqlCommand("SELECT * FROM ALARM_SHIFTS WHERE ASAUID=@AUID" + timeFilter + " ORDER BY ASFROM", connection))
                 {
                     if (!command.Parameters.Contains("@AUID")) command.Parameters.AddWithValue("@AUID", auid);
                     else command.Parameters["@AUID"].Value = auid;

@@ -396,7 +396,7 @@ namespace SymeVia
                         // The suffix is the counter in braces, so j=12 gives "{12}". Its length
                         // grows with j, which is why the cut-off below is worked out again on
                         // every pass.
-                        string found = "{" + j.ToString() + "}";
+                        string suffix = "{" + j.ToString() + "}";
 
                         switch (i)
                         {
@@ -465,14 +465,14 @@ namespace SymeVia
                         // example, a 62-character name with j=1 gives 62+3=65, which is at least
                         // 64. The name is cut to 61 characters and "{1}" is appended, giving 64
                         // characters.
-                        if (newName.Length + found.Length >= 64)
+                        if (newName.Length + suffix.Length >= 64)
                         {
                             // Substring keeps the leading part, so two long names with the same
                             // first characters can fall back to the same truncated stem. They then
                             // differ only by the counter.
-                            newName = newName.Trim().Substring(0, 64 - found.Length);
+                            newName = newName.Trim().Substring(0, 64 - suffix.Length);
                         }
-                        newName += found;
+                        newName += suffix;
 
                         if (!c.Parameters.Contains("@NAME")) c.Parameters.AddWithValue("@NAME", newName);
                         else c.Parameters["@NAME"].Value = newName;

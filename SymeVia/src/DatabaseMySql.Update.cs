@@ -492,12 +492,12 @@ namespace SymeVia
                             // RVALUE0 to RVALUE9. A shorter array throws IndexOutOfRangeException,
                             // which is caught and reported as false. For example, a NaN at What[3]
                             // binds @VALUE3 to NULL.
-                            for (int i1 = 0; i1 < 10; i1++)
+                            for (int n = 0; n < 10; n++)
                             {
-                                if (!double.IsNaN(_RECORDING.What[i1]))
-                                    c.Parameters.AddWithValue("@VALUE" + i1, _RECORDING.What[i1]);
+                                if (!double.IsNaN(_RECORDING.What[n]))
+                                    c.Parameters.AddWithValue("@VALUE" + n, _RECORDING.What[n]);
                                 else
-                                    c.Parameters.AddWithValue("@VALUE" + i1, DBNull.Value);
+                                    c.Parameters.AddWithValue("@VALUE" + n, DBNull.Value);
                             }
                             // A recording that has no received time is stored with RRECEIVED set
                             // to NULL.

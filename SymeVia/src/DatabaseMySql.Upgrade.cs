@@ -225,8 +225,8 @@ namespace SymeVia
                 UpgradeDatabaseLog(dup,"\tUpgrading hashes" + (!onlyValid ? " all" : " only valid in " + validVersion.ToString()) + " to " + to.ToString());
                 UpgradeDatabaseLog(dup, "\t\tTable:" + TableName(T));
                 int n = 0;
-                int t = ItemsCount(T);
-                UpgradeDatabaseLog(dup, "\t\t\t" + t.ToString() + " records found");
+                int total = ItemsCount(T);
+                UpgradeDatabaseLog(dup, "\t\t\t" + total.ToString() + " records found");
                 // Start below any real id so the first page begins at the smallest key.
                 int iLast = -1;
                 int iBad = 0;
@@ -250,7 +250,7 @@ namespace SymeVia
                             iBad++;
                         // Progress counts only updated records, so with many invalid ones it ends
                         // below 100.
-                        dup.CurrentProgress(Progress(n,t));
+                        dup.CurrentProgress(Progress(n,total));
                         // If a page's items all keep an id of iLast or lower, iLast never moves
                         // and the same page is fetched again.
                         if (item.Id > iLast)
@@ -296,8 +296,8 @@ namespace SymeVia
                     }
                     UpgradeDatabaseLog(dup, "\t\tTable:" + TableName(T));
                     int n = 0;
-                    int t = ItemsCount(T);
-                    UpgradeDatabaseLog(dup, "\t\t\t" + t.ToString() + " records found");
+                    int total = ItemsCount(T);
+                    UpgradeDatabaseLog(dup, "\t\t\t" + total.ToString() + " records found");
                     int iLast = -1;
                     for (BindingList<ITEM> items = ItemsFromIdLimited(T, iLast, 1000); items.Count > 0; items = ItemsFromIdLimited(T, iLast, 1000))
                     {
@@ -310,7 +310,7 @@ namespace SymeVia
                                 Update(item, to.Versions);
                                 n++;
                             }
-                            dup.CurrentProgress(Progress(n, t));
+                            dup.CurrentProgress(Progress(n, total));
                             if (item.Id > iLast)
                                 iLast = item.Id;
                         }

@@ -364,12 +364,11 @@ namespace SymeVia
         {
             if ((LastDBError != null) && (LastDBError.exception != null) && (LastDBError.exception is MySqlConnector.MySqlException))
             {
-                int ec = ((MySqlConnector.MySqlException)LastDBError.exception).Number;
-                switch (ec)
+                switch (((MySqlConnector.MySqlException)LastDBError.exception).Number)
                 {
-                    case 1022: // ER_DUP_KEY
-                    case 1062: // ER_DUP_ENTRY
-                    case 1557:
+                    case (int)MySqlConnector.MySqlErrorCode.DuplicateKey:
+                    case (int)MySqlConnector.MySqlErrorCode.DuplicateKeyEntry:
+                    case (int)MySqlConnector.MySqlErrorCode.ForeignDuplicateKey:
                         return true;
                 }
             }
@@ -384,10 +383,9 @@ namespace SymeVia
         {
             if ((LastDBError != null) && (LastDBError.exception != null) && (LastDBError.exception is MySqlConnector.MySqlException))
             {
-                int ec = ((MySqlConnector.MySqlException)LastDBError.exception).Number;
-                switch (ec)
+                switch (((MySqlConnector.MySqlException)LastDBError.exception).Number)
                 {
-                    case 1292: // ER_TRUNCATED_WRONG_VALUE
+                    case (int)MySqlConnector.MySqlErrorCode.TruncatedWrongValue:
                         return true;
                 }
             }

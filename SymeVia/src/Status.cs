@@ -39,8 +39,7 @@ namespace SymeVia
             if (data == null || ((DateTime.Now - lastReset).TotalHours < 24)) return;
             lastReset = DateTime.Now;
 
-            BindingList<ITEM> l = data.Items(typeof(STATUS));
-            foreach (STATUS s in l)
+            foreach (STATUS s in data.Items(typeof(STATUS)))
             {
                 data.Delete(s);
             }
@@ -93,7 +92,7 @@ namespace SymeVia
             try
             {
                 Reset();
-                List<string> l = new List<string>();
+                List<string> failed = new List<string>();
                 foreach (KeyValuePair<string, STATUS> kv in cache)
                 {
                     if (kv.Value.Node.Equals(node) && ((!kv.Value.Battery.Equals(battery)) || !kv.Value.Signal.Equals(signal)))
@@ -102,15 +101,15 @@ namespace SymeVia
                         kv.Value.Signal = signal;
                         if (!data.Update(kv.Value, VERSION.VERSIONS.V_NONE))
                         {
-                            l.Add(kv.Key);
+                            failed.Add(kv.Key);
                             // The loop stops at the first failed write, so that entry is dropped
                             // and the remaining sensors keep their old values.
                             break;
                         }
                     }
                 }
-                foreach (string s in l) cache.Remove(s);
-                if (l.Count > 0) return false;
+                foreach (string s in failed) cache.Remove(s);
+                if (failed.Count > 0) return false;
             }
             catch (Exception)
             {
