@@ -230,81 +230,81 @@ namespace SymeVia
         }
         public static int GetInt(List<byte> data)
         {
-            int len = 0;
+            int value = 0;
             // BitConverter is used only to get the byte count of the type, four here, one for bool
             // and eight for ticks.
-            byte[] uint16bs = BitConverter.GetBytes(len);
-            if (data == null || data.Count < uint16bs.Length)
-                return len;
+            byte[] bytes = BitConverter.GetBytes(value);
+            if (data == null || data.Count < bytes.Length)
+                return value;
             try
             {
-                for (int i = 0; i < uint16bs.Length; i++)
-                    uint16bs[i] = data[i];
-                data.RemoveRange(0, uint16bs.Length);
-                return BitConverter.ToInt32(uint16bs, 0);
+                for (int i = 0; i < bytes.Length; i++)
+                    bytes[i] = data[i];
+                data.RemoveRange(0, bytes.Length);
+                return BitConverter.ToInt32(bytes, 0);
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                return len;
+                return value;
             }
         }
         public static uint GetUInt(List<byte> data)
         {
-            uint len = 0;
-            byte[] uint16bs = BitConverter.GetBytes(len);
-            if (data == null || data.Count < uint16bs.Length)
-                return len;
+            uint value = 0;
+            byte[] bytes = BitConverter.GetBytes(value);
+            if (data == null || data.Count < bytes.Length)
+                return value;
             try
             {
-                for (int i = 0; i < uint16bs.Length; i++)
-                    uint16bs[i] = data[i];
-                data.RemoveRange(0, uint16bs.Length);
-                return BitConverter.ToUInt32(uint16bs, 0);
+                for (int i = 0; i < bytes.Length; i++)
+                    bytes[i] = data[i];
+                data.RemoveRange(0, bytes.Length);
+                return BitConverter.ToUInt32(bytes, 0);
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                return len;
+                return value;
             }
         }
         public static bool GetBool(List<byte> data)
         {
-            bool len = false;
-            byte[] uint16bs = BitConverter.GetBytes(len);
-            if (data == null || data.Count < uint16bs.Length)
-                return len;
+            bool value = false;
+            byte[] bytes = BitConverter.GetBytes(value);
+            if (data == null || data.Count < bytes.Length)
+                return value;
             try
             {
-                for (int i = 0; i < uint16bs.Length; i++)
-                    uint16bs[i] = data[i];
-                data.RemoveRange(0, uint16bs.Length);
-                return BitConverter.ToBoolean(uint16bs, 0);
+                for (int i = 0; i < bytes.Length; i++)
+                    bytes[i] = data[i];
+                data.RemoveRange(0, bytes.Length);
+                return BitConverter.ToBoolean(bytes, 0);
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                return len;
+                return value;
             }
         }
         public static TimeSpan GetTimeSpan(List<byte> data)
         {
-            TimeSpan len = new TimeSpan();
-            byte[] uint16bs = BitConverter.GetBytes(len.Ticks);
-            if (data == null || data.Count < uint16bs.Length)
-                return len;
+            TimeSpan value = new TimeSpan();
+            byte[] bytes = BitConverter.GetBytes(value.Ticks);
+            if (data == null || data.Count < bytes.Length)
+                return value;
             try
             {
-                for (int i = 0; i < uint16bs.Length; i++)
-                    uint16bs[i] = data[i];
-                data.RemoveRange(0, uint16bs.Length);
-                len = new TimeSpan(BitConverter.ToInt64(uint16bs, 0));
-                return len;
+                for (int i = 0; i < bytes.Length; i++)
+                    bytes[i] = data[i];
+                data.RemoveRange(0, bytes.Length);
+                value = new TimeSpan(BitConverter.ToInt64(bytes, 0));
+                return value;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
-                return len;
+                return value;
             }
         }
         /// <summary>
@@ -313,15 +313,15 @@ namespace SymeVia
         public static DateTime GetDateTime(List<byte> data)
         {
             DateTime datetime = new DateTime();
-            byte[] uint16bs = BitConverter.GetBytes(datetime.Ticks);
-            if (data == null || data.Count < uint16bs.Length)
+            byte[] bytes = BitConverter.GetBytes(datetime.Ticks);
+            if (data == null || data.Count < bytes.Length)
                 return datetime;
             try
             {
-                for (int i = 0; i < uint16bs.Length; i++)
-                    uint16bs[i] = data[i];
-                data.RemoveRange(0, uint16bs.Length);
-                datetime = new DateTime(BitConverter.ToInt64(uint16bs, 0));
+                for (int i = 0; i < bytes.Length; i++)
+                    bytes[i] = data[i];
+                data.RemoveRange(0, bytes.Length);
+                datetime = new DateTime(BitConverter.ToInt64(bytes, 0));
                 return datetime;
             }
             catch (Exception e)

@@ -116,8 +116,7 @@ namespace SymeVia
             {
                 try
                 {
-                    double x = Double.NaN;
-                    byte[] buffer = BitConverter.GetBytes(x);
+                    byte[] buffer = BitConverter.GetBytes(Double.NaN);
                     for (int i = 0; i < buffer.Length; i++) buffer[i] = data[i];
 
                     data.RemoveRange(0, buffer.Length);

@@ -79,13 +79,13 @@ namespace SymeVia
 
             for (int i = 0; i < count; i++)
             {
-                int cle = ByteConverter.GetInt(data);
+                int key = ByteConverter.GetInt(data);
 
-                int c1 = ByteConverter.GetInt(data);
-                HashSet<ALARM_STATUS.ALARM_TYPE> hs = new HashSet<ALARM_STATUS.ALARM_TYPE>();
-                for (int j = 0; j < c1; j++)
-                    hs.Add((ALARM_STATUS.ALARM_TYPE)ByteConverter.GetInt(data));
-                dict.Add(cle, hs);
+                int typeCount = ByteConverter.GetInt(data);
+                HashSet<ALARM_STATUS.ALARM_TYPE> alarmTypes = new HashSet<ALARM_STATUS.ALARM_TYPE>();
+                for (int j = 0; j < typeCount; j++)
+                    alarmTypes.Add((ALARM_STATUS.ALARM_TYPE)ByteConverter.GetInt(data));
+                dict.Add(key, alarmTypes);
             }
             return dict;
         }

@@ -477,12 +477,12 @@ namespace SymeVia
                 // The format starts with a UInt16 version, then branch, alarm days, print days,
                 // view days, three flags, the view-start string, the four overscan Int32 values
                 // and the four signature bytes.
-                ByteConverter.Add(data, (UInt16)VERSION_1);
+                ByteConverter.Add(data, VERSION_1);
 
                 ByteConverter.Add(data, branch);
-                ByteConverter.Add(data, (UInt16)alarmDays);
+                ByteConverter.Add(data, alarmDays);
                 ByteConverter.Add(data, branchPrintDays);
-                ByteConverter.Add(data, (UInt16)dataViewDays);
+                ByteConverter.Add(data, dataViewDays);
                 ByteConverter.Add(data, printTable);
                 ByteConverter.Add(data, showListAlarmFridge);
                 ByteConverter.Add(data, showVisualDataOnStart);

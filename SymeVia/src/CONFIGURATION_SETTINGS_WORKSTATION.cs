@@ -154,7 +154,7 @@ namespace SymeVia
             {
                 List<byte> data = new List<byte>();
 
-                ByteConverter.Add(data, (UInt16)VERSION_1);
+                ByteConverter.Add(data, VERSION_1);
 
                 ByteConverter.Add(data, rootFolder);
                 ByteConverter.Add(data, lastUserName);

@@ -22,7 +22,7 @@ namespace SymeVia
         private const ushort VERSION_6 = 6;
         private const ushort VERSION_7 = 7;
         private const ushort VERSION_8 = 8;
-        private const ushort CURRENT_VERSION = 8;
+        private const ushort CURRENT_VERSION = VERSION_8;
 
         private List<CHANGE> changes = null;
         private ushort noDataAlarmHours;
@@ -608,10 +608,10 @@ namespace SymeVia
                 int count = this.logins.Count;
                 ByteConverter.Add(data, count);
 
-                foreach (var env in this.logins)
+                foreach (var entry in this.logins)
                 {
-                    ByteConverter.Add(data, env.Key);
-                    env.Value.Add(data);
+                    ByteConverter.Add(data, entry.Key);
+                    entry.Value.Add(data);
                 }
             }
 
@@ -775,7 +775,7 @@ namespace SymeVia
     public class CONFIGURATION_SETTINGS_GATEWAY : CONFIGURATION_SETTINGS
     {
         private const ushort VERSION_1 = 1;
-        private const ushort CURRENT_VERSION = 1;
+        private const ushort CURRENT_VERSION = VERSION_1;
 
         private List<CHANGE> changes = null;
         private string api_version;
