@@ -57,27 +57,27 @@ namespace SymeVia
     public EVENT() { Init(); }
     static public EVENT Get(IDataReader r)
     {
-      EVENT W = new EVENT();
-      W.Id = r.GetInt32(r.GetOrdinal("EID"));
-      W.When = r.GetDateTime(r.GetOrdinal("EWHEN"));
-      W.Type = (TYPE)r.GetInt16(r.GetOrdinal("ETYPE"));
-      W.Source = r.GetString(r.GetOrdinal("ESOURCE"));
-      W.Group = r.GetString(r.GetOrdinal("EGROUP"));
-      W.Description = r.GetString(r.GetOrdinal("EDESCRIPTION"));
-      W.Hash = r.GetString(r.GetOrdinal("EHASH"));
+      EVENT e = new EVENT();
+      e.Id = r.GetInt32(r.GetOrdinal("EID"));
+      e.When = r.GetDateTime(r.GetOrdinal("EWHEN"));
+      e.Type = (TYPE)r.GetInt16(r.GetOrdinal("ETYPE"));
+      e.Source = r.GetString(r.GetOrdinal("ESOURCE"));
+      e.Group = r.GetString(r.GetOrdinal("EGROUP"));
+      e.Description = r.GetString(r.GetOrdinal("EDESCRIPTION"));
+      e.Hash = r.GetString(r.GetOrdinal("EHASH"));
       if (!r.IsDBNull(r.GetOrdinal("EVIEWER")))
-        W.Viewer = r.GetString(r.GetOrdinal("EVIEWER"));
+        e.Viewer = r.GetString(r.GetOrdinal("EVIEWER"));
       else
-        W.Viewer = String.Empty;
+        e.Viewer = String.Empty;
       if (!r.IsDBNull(r.GetOrdinal("EVIEWEDON")))
-        W.ViewedOn = r.GetDateTime(r.GetOrdinal("EVIEWEDON"));
+        e.ViewedOn = r.GetDateTime(r.GetOrdinal("EVIEWEDON"));
       else
-        W.ViewedOn = DateTime.MinValue;
+        e.ViewedOn = DateTime.MinValue;
       if (!r.IsDBNull(r.GetOrdinal("ECOMMENT")))
-        W.Comment = r.GetString(r.GetOrdinal("ECOMMENT"));
+        e.Comment = r.GetString(r.GetOrdinal("ECOMMENT"));
       else
-        W.Comment = String.Empty;
-      return W;
+        e.Comment = String.Empty;
+      return e;
     }
 
     public override string ToString()

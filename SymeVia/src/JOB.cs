@@ -111,25 +111,25 @@ namespace SymeVia
         protected override void Hashing(System.Security.Cryptography.SHA256 sha, VERSION.VERSIONS version)
         {
             //must change if the variables change
-            byte[] hash;
+            byte[] bytes;
 
-            hash = System.Text.Encoding.UTF8.GetBytes(Name.Trim());
-            sha.TransformBlock(hash, 0, hash.Length, null, 0);
+            bytes = System.Text.Encoding.UTF8.GetBytes(Name.Trim());
+            sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
 
-            hash = System.Text.Encoding.UTF8.GetBytes(Server.Trim());
-            sha.TransformBlock(hash, 0, hash.Length, null, 0);
+            bytes = System.Text.Encoding.UTF8.GetBytes(Server.Trim());
+            sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
 
-            hash = BitConverter.GetBytes(Enabled);
-            sha.TransformBlock(hash, 0, hash.Length, null, 0);
+            bytes = BitConverter.GetBytes(Enabled);
+            sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
 
-            hash = BitConverter.GetBytes((int)Action);
-            sha.TransformBlock(hash, 0, hash.Length, null, 0);
+            bytes = BitConverter.GetBytes((int)Action);
+            sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
 
-            hash = System.Text.Encoding.UTF8.GetBytes(Destination.Trim());
-            sha.TransformBlock(hash, 0, hash.Length, null, 0);
+            bytes = System.Text.Encoding.UTF8.GetBytes(Destination.Trim());
+            sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
 
-            hash = BitConverter.GetBytes((int)Format);
-            sha.TransformBlock(hash, 0, hash.Length, null, 0);
+            bytes = BitConverter.GetBytes((int)Format);
+            sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
 
             if (Repeat != null && Repeat.Data != null)
                 sha.TransformBlock(Repeat.Data, 0, Repeat.Data.Length, null, 0);
@@ -143,16 +143,16 @@ namespace SymeVia
             // With no LastRun the previous buffer (the Format bytes) is hashed again, so null and
             // non-null runs still differ in length.
             if (LastRun.HasValue)
-                hash = DateBytes(LastRun.Value);
-            sha.TransformBlock(hash, 0, hash.Length, null, 0);
+                bytes = DateBytes(LastRun.Value);
+            sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
 
-            hash = System.Text.Encoding.UTF8.GetBytes(LastResult.Trim());
-            sha.TransformBlock(hash, 0, hash.Length, null, 0);
+            bytes = System.Text.Encoding.UTF8.GetBytes(LastResult.Trim());
+            sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
 
             // Same as LastRun: a null NextRun rehashes the LastResult bytes.
             if (NextRun.HasValue)
-                hash = DateBytes(NextRun.Value);
-            sha.TransformBlock(hash, 0, hash.Length, null, 0);
+                bytes = DateBytes(NextRun.Value);
+            sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
         }
 
         /// <summary>

@@ -122,33 +122,33 @@ namespace SymeVia
 
     static public PROFILE Get(IDataReader r)
     {
-      PROFILE W = new PROFILE();
-      W.Id = r.GetInt32(r.GetOrdinal("PID"));
-      W.Name = r.GetString(r.GetOrdinal("PNAME"));
-      W.Label = r.GetString(r.GetOrdinal("PLABEL"));
-      W.Rate = r.GetInt32(r.GetOrdinal("PRATE"));
-      W.ActivationEnergy = r.GetDouble(r.GetOrdinal("PACTIVATIONENERGY"));
-      W.AbsoluteMax = r.GetDouble(r.GetOrdinal("PABSOLUTEMAX"));
-      W.Max = r.GetDouble(r.GetOrdinal("PMAX"));
-      W.Min = r.GetDouble(r.GetOrdinal("PMIN"));
-      W.AbsoluteMin = r.GetDouble(r.GetOrdinal("PABSOLUTEMIN"));
-      W.HMax = r.GetDouble(r.GetOrdinal("PHMAX"));
-      W.HMin = r.GetDouble(r.GetOrdinal("PHMIN"));
-      W.MaxHyst = r.GetDouble(r.GetOrdinal("PMAXHYST"));
-      W.MinHyst = r.GetDouble(r.GetOrdinal("PMINHYST"));
-      W.HMaxHyst = r.GetDouble(r.GetOrdinal("PHMAXHYST"));
-      W.HMinHyst = r.GetDouble(r.GetOrdinal("PHMINHYST"));
-      W.Deleted = r.GetBoolean(r.GetOrdinal("PDELETED"));
-      W.Hash = r.GetString(r.GetOrdinal("PHASH"));
+      PROFILE p = new PROFILE();
+      p.Id = r.GetInt32(r.GetOrdinal("PID"));
+      p.Name = r.GetString(r.GetOrdinal("PNAME"));
+      p.Label = r.GetString(r.GetOrdinal("PLABEL"));
+      p.Rate = r.GetInt32(r.GetOrdinal("PRATE"));
+      p.ActivationEnergy = r.GetDouble(r.GetOrdinal("PACTIVATIONENERGY"));
+      p.AbsoluteMax = r.GetDouble(r.GetOrdinal("PABSOLUTEMAX"));
+      p.Max = r.GetDouble(r.GetOrdinal("PMAX"));
+      p.Min = r.GetDouble(r.GetOrdinal("PMIN"));
+      p.AbsoluteMin = r.GetDouble(r.GetOrdinal("PABSOLUTEMIN"));
+      p.HMax = r.GetDouble(r.GetOrdinal("PHMAX"));
+      p.HMin = r.GetDouble(r.GetOrdinal("PHMIN"));
+      p.MaxHyst = r.GetDouble(r.GetOrdinal("PMAXHYST"));
+      p.MinHyst = r.GetDouble(r.GetOrdinal("PMINHYST"));
+      p.HMaxHyst = r.GetDouble(r.GetOrdinal("PHMAXHYST"));
+      p.HMinHyst = r.GetDouble(r.GetOrdinal("PHMINHYST"));
+      p.Deleted = r.GetBoolean(r.GetOrdinal("PDELETED"));
+      p.Hash = r.GetString(r.GetOrdinal("PHASH"));
       if (ColumnExists(r, "PPMAX"))
-        W.PMax = r.GetDouble(r.GetOrdinal("PPMAX"));
+        p.PMax = r.GetDouble(r.GetOrdinal("PPMAX"));
       if (ColumnExists(r, "PPMIN"))
-        W.PMin = r.GetDouble(r.GetOrdinal("PPMIN"));
+        p.PMin = r.GetDouble(r.GetOrdinal("PPMIN"));
       if (ColumnExists(r, "PPMAXHYST"))
-        W.PMaxHyst = r.GetDouble(r.GetOrdinal("PPMAXHYST"));
+        p.PMaxHyst = r.GetDouble(r.GetOrdinal("PPMAXHYST"));
       if (ColumnExists(r, "PPMINHYST"))
-        W.PMinHyst = r.GetDouble(r.GetOrdinal("PPMINHYST"));
-      return W;
+        p.PMinHyst = r.GetDouble(r.GetOrdinal("PPMINHYST"));
+      return p;
     }
     
     public override string ToString()

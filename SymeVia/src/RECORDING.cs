@@ -37,18 +37,18 @@ namespace SymeVia
         protected override void Hashing(System.Security.Cryptography.SHA256 sha, VERSION.VERSIONS version)
         {
             //must change if the variables change
-            byte[] hash;
+            byte[] bytes;
 
-            hash = BitConverter.GetBytes(FId);
-            sha.TransformBlock(hash, 0, hash.Length, null, 0);
+            bytes = BitConverter.GetBytes(FId);
+            sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
 
-            hash = DateBytes(When);
-            sha.TransformBlock(hash, 0, hash.Length, null, 0);
+            bytes = DateBytes(When);
+            sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
 
             for (int i = 0; i < What.Length; i++)
             {
-                hash = BitConverter.GetBytes(What[i]);
-                sha.TransformBlock(hash, 0, hash.Length, null, 0);
+                bytes = BitConverter.GetBytes(What[i]);
+                sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
             }
 
             // Received only takes part from V_4 on so that hashes of older rows stay valid.
@@ -56,8 +56,8 @@ namespace SymeVia
             {
                 if (Received.HasValue)
                 {
-                    hash = DateBytes(Received.Value);
-                    sha.TransformBlock(hash, 0, hash.Length, null, 0);
+                    bytes = DateBytes(Received.Value);
+                    sha.TransformBlock(bytes, 0, bytes.Length, null, 0);
                 }
             }
         }

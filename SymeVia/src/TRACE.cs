@@ -130,23 +130,23 @@ namespace SymeVia
     }
     public static TRACE Get(IDataReader r)
     {
-      TRACE W = new TRACE();
-      W.Id = r.GetInt32(r.GetOrdinal("TID"));
-      W.When = r.GetDateTime(r.GetOrdinal("TWHEN"));
-      W.WId = r.GetInt32(r.GetOrdinal("TWID"));
-      W.WName = r.GetString(r.GetOrdinal("TWNAME"));
-      W.UId = r.GetInt32(r.GetOrdinal("TUID"));
-      W.ULogin = r.GetString(r.GetOrdinal("TULOGIN"));
-      W.Action = (ACTION)r.GetInt16(r.GetOrdinal("TACTION"));
-      W.What = r.GetString(r.GetOrdinal("TWHAT"));
-      W.Before = r.GetString(r.GetOrdinal("TBEFORE"));
-      W.After = r.GetString(r.GetOrdinal("TAFTER"));
-      W.Audited = r.GetBoolean(r.GetOrdinal("TAUDITED"));
-      W.AuditedOn = r.GetDateTime(r.GetOrdinal("TAUDITEDON"));
-      W.AuditorId = r.GetInt32(r.GetOrdinal("TAUDITORID"));
-      W.AuditorName = r.GetString(r.GetOrdinal("TAUDITORNAME"));
-      W.Hash = r.GetString(r.GetOrdinal("THASH"));
-      return W;
+      TRACE t = new TRACE();
+      t.Id = r.GetInt32(r.GetOrdinal("TID"));
+      t.When = r.GetDateTime(r.GetOrdinal("TWHEN"));
+      t.WId = r.GetInt32(r.GetOrdinal("TWID"));
+      t.WName = r.GetString(r.GetOrdinal("TWNAME"));
+      t.UId = r.GetInt32(r.GetOrdinal("TUID"));
+      t.ULogin = r.GetString(r.GetOrdinal("TULOGIN"));
+      t.Action = (ACTION)r.GetInt16(r.GetOrdinal("TACTION"));
+      t.What = r.GetString(r.GetOrdinal("TWHAT"));
+      t.Before = r.GetString(r.GetOrdinal("TBEFORE"));
+      t.After = r.GetString(r.GetOrdinal("TAFTER"));
+      t.Audited = r.GetBoolean(r.GetOrdinal("TAUDITED"));
+      t.AuditedOn = r.GetDateTime(r.GetOrdinal("TAUDITEDON"));
+      t.AuditorId = r.GetInt32(r.GetOrdinal("TAUDITORID"));
+      t.AuditorName = r.GetString(r.GetOrdinal("TAUDITORNAME"));
+      t.Hash = r.GetString(r.GetOrdinal("THASH"));
+      return t;
     }
 
     public override string ToString()

@@ -117,20 +117,20 @@ namespace SymeVia
     }
     public static USER Get(IDataReader r)
     {
-      USER W = new USER();
-      W.Id = r.GetInt32(r.GetOrdinal("UID"));
-      W.Login = r.GetString(r.GetOrdinal("ULOGIN"));
-      W.Password = r.GetString(r.GetOrdinal("UPASSWORD"));
-      W.FirstName = r.IsDBNull(r.GetOrdinal("UFIRSTNAME")) ? String.Empty : r.GetString(r.GetOrdinal("UFIRSTNAME"));
-      W.LastName = r.IsDBNull(r.GetOrdinal("ULASTNAME")) ? String.Empty : r.GetString(r.GetOrdinal("ULASTNAME"));
-      W.Signature = r.IsDBNull(r.GetOrdinal("USIGNATURE")) ? null : (byte[])r.GetValue(r.GetOrdinal("USIGNATURE"));
-      W.Level = (LEVEL)r.GetInt16(r.GetOrdinal("ULEVEL"));
-      W.Expiry = r.GetDateTime(r.GetOrdinal("UEXPIRY"));
-      W.Enabled = r.GetBoolean(r.GetOrdinal("UENABLED"));
-      W.Last = r.IsDBNull(r.GetOrdinal("ULAST")) ? System.DateTime.MinValue : r.GetDateTime(r.GetOrdinal("ULAST"));
-      W.Deleted = r.GetBoolean(r.GetOrdinal("UDELETED"));
-      W.Hash = r.GetString(r.GetOrdinal("UHASH"));
-      return W;
+      USER u = new USER();
+      u.Id = r.GetInt32(r.GetOrdinal("UID"));
+      u.Login = r.GetString(r.GetOrdinal("ULOGIN"));
+      u.Password = r.GetString(r.GetOrdinal("UPASSWORD"));
+      u.FirstName = r.IsDBNull(r.GetOrdinal("UFIRSTNAME")) ? String.Empty : r.GetString(r.GetOrdinal("UFIRSTNAME"));
+      u.LastName = r.IsDBNull(r.GetOrdinal("ULASTNAME")) ? String.Empty : r.GetString(r.GetOrdinal("ULASTNAME"));
+      u.Signature = r.IsDBNull(r.GetOrdinal("USIGNATURE")) ? null : (byte[])r.GetValue(r.GetOrdinal("USIGNATURE"));
+      u.Level = (LEVEL)r.GetInt16(r.GetOrdinal("ULEVEL"));
+      u.Expiry = r.GetDateTime(r.GetOrdinal("UEXPIRY"));
+      u.Enabled = r.GetBoolean(r.GetOrdinal("UENABLED"));
+      u.Last = r.IsDBNull(r.GetOrdinal("ULAST")) ? System.DateTime.MinValue : r.GetDateTime(r.GetOrdinal("ULAST"));
+      u.Deleted = r.GetBoolean(r.GetOrdinal("UDELETED"));
+      u.Hash = r.GetString(r.GetOrdinal("UHASH"));
+      return u;
     }
     public static string PasswordEnforcement(string password)
     {
