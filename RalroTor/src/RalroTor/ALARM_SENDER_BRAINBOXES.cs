@@ -96,7 +96,7 @@ namespace RalroTor
             {
                 return address + "|" + relay;
             }
-            private string Key2(ALARM_STATUS alarm_status)
+            private string AlarmKey(ALARM_STATUS alarm_status)
             {
                 return alarm_status.Node.Id + "|" + alarm_status.Channel;
             }
@@ -106,19 +106,19 @@ namespace RalroTor
                 string key = Key(address, relay);
                 if (!status.ContainsKey(key)) status.Add(key, new Dictionary<string, bool>());
 
-                string key2 = Key2(alarm_status);
+                string alarm_key = AlarmKey(alarm_status);
                 // NONE leaves the stored state as it is; IN and OUT set the entry on or off.
                 switch (alarm_status.Mode)
                 {
                     case ALARM_STATUS.MODE.NONE:
                         break;
                     case ALARM_STATUS.MODE.IN:
-                        if (!status[key].ContainsKey(key2)) status[key].Add(key2, true);
-                        else status[key][key2] = true;
+                        if (!status[key].ContainsKey(alarm_key)) status[key].Add(alarm_key, true);
+                        else status[key][alarm_key] = true;
                         break;
                     case ALARM_STATUS.MODE.OUT:
-                        if (!status[key].ContainsKey(key2)) status[key].Add(key2, false);
-                        else status[key][key2] = false;
+                        if (!status[key].ContainsKey(alarm_key)) status[key].Add(alarm_key, false);
+                        else status[key][alarm_key] = false;
                         break;
 
                 }

@@ -74,9 +74,7 @@ namespace RalroTor
                 {
                     // Credentials are escaped into the query string; a null user or password is
                     // sent as empty instead of throwing.
-                    string s = client.DownloadString(BASEURL + "login?username=" + Uri.EscapeDataString(username ?? string.Empty) + "&password=" + Uri.EscapeDataString(password ?? string.Empty));
-
-                    result = s.Split(';');
+                    result = client.DownloadString(BASEURL + "login?username=" + Uri.EscapeDataString(username ?? string.Empty) + "&password=" + Uri.EscapeDataString(password ?? string.Empty)).Split(';');
                 }
             }
             catch (Exception ex)

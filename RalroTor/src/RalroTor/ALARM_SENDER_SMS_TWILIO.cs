@@ -51,14 +51,14 @@ namespace RalroTor
                 // Initialize the client
                 TwilioClient.Init(settings.Account_sid, settings.Auth_token);
 
-                var callResource = MessageResource.Create(
+                var messageResource = MessageResource.Create(
                     to: new Twilio.Types.PhoneNumber(address),
                     from: new Twilio.Types.PhoneNumber(settings.From),
                 body: message);
 
                 // Returns the Twilio message Sid on success, or the error text otherwise; callers
                 // cannot tell the two apart by type.
-                return callResource.Sid;
+                return messageResource.Sid;
             }
             catch (Exception ex)
             {
